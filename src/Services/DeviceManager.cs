@@ -160,7 +160,7 @@ namespace TELROTIA.Services
         }
 
         /// <summary>
-        /// Table codes return localized names, codes only in DeviceTypeCode return the raw enum
+        /// Table codes return localized names, codes only in DeviceKindCodes return the raw enum
         /// name, and anything else returns Loc.T("Unknown"). For example, 161 gives
         /// Loc.T("Svc_TypeSelfContainedCTD").
         /// </summary>
@@ -169,8 +169,8 @@ namespace TELROTIA.Services
             if (_deviceTypeNameKeys.TryGetValue(deviceTypeCode, out var key))
                 return Loc.T(key);
 
-            if (Enum.IsDefined(typeof(DeviceTypeCode), deviceTypeCode))
-                return Enum.GetName(typeof(DeviceTypeCode), deviceTypeCode) ?? Loc.T("Unknown");
+            if (Enum.IsDefined(typeof(DeviceKindCodes), deviceTypeCode))
+                return Enum.GetName(typeof(DeviceKindCodes), deviceTypeCode) ?? Loc.T("Unknown");
 
             return Loc.T("Unknown");
         }
