@@ -1003,6 +1003,7 @@ namespace TELROTIA.ViewModels
             var lines = csv.Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries);
             if (lines.Length == 0) return;
             var header = lines[0].Split(',').Select(h => h.Trim()).ToList();
+            Directory.CreateDirectory(Path.GetDirectoryName(filePath)!);
             using var writer = new XlsxStreamWriter();
             writer.Start(filePath, header, "Backup", "yyyy/mm/dd hh:mm:ss", 0);
             for (int i = 1; i < lines.Length; i++)

@@ -798,13 +798,13 @@ namespace TELROTIA.ViewModels
                         LocalizedMessageBox.Show(Loc.T("Fw_UpgradeDoneBody"),
                             Loc.T("Fw_UpgradeCompleteTitle"), MessageBoxButton.OK, MessageBoxImage.Information);
                         break;
-                    case FirmwareUpgradeState.SameVersion:
+                    case FirmwareUpgradeState.AlreadyUpToDate:
                         IsUpgradeInProgress = false;
                         StatusMessage = Loc.T("Fw_SameVersionStatus");
                         LocalizedMessageBox.Show(Loc.T("Fw_SameVersionBody"),
                             Loc.T("Fw_SameVersionTitle"), MessageBoxButton.OK, MessageBoxImage.Information);
                         break;
-                    case FirmwareUpgradeState.VersionMismatch:
+                    case FirmwareUpgradeState.VersionIncompatible:
                         IsUpgradeInProgress = false;
                         StatusMessage = Loc.T("Fw_VersionMismatchStatus");
                         // The message shows the version the device reports next to the version

@@ -352,6 +352,8 @@ public class MainViewModel : ObservableObject
                     DataOutputVM.ClearExtraColumns();
                     PlotVM.LoadDataset(dataset);
                     DataOutputVM.Clear();
+                    // External lifts the 500-row cap before the rows go in.
+                    DataOutputVM.SetSource(DataSourceKind.External);
                     // The table's Depth column takes the record's Pressure when it is positive,
                     // otherwise Depth. For example, Pressure 0 with Depth 12.5 shows 12.5, and
                     // Pressure 12.6 shows 12.6.
@@ -374,7 +376,6 @@ public class MainViewModel : ObservableObject
                 // 2 to Serial. Any connection-state handler queued by the disconnect above runs
                 // after this delegate, so it already sees source 3 and keeps the imported plot and
                 // extra columns.
-                DataOutputVM.SetSource(DataSourceKind.External);
                 _dataSource = 3;
 
                 NavigateToTab("datascroll");

@@ -25,11 +25,6 @@ namespace TELROTIA.ViewModels
         /// each series.
         /// </summary>
         private double _displaySize = 500;
-        private bool _showTemperature = true;
-        private bool _showConductivity = true;
-        private bool _showSalinity = true;
-        private bool _showDensity = true;
-        private bool _showSoundVelocity = true;
         private bool _isRealTimeMode = true;
         /// <summary>
         /// Insertion order sets each extra sensor's palette colour, axis tier and channel Order.
@@ -1609,32 +1604,32 @@ namespace TELROTIA.ViewModels
 
         public bool ShowTemperature
         {
-            get => _showTemperature;
-            set { if (SetProperty(ref _showTemperature, value)) UpdateSeriesVisibility(); }
+            get => _isTemperatureVisible;
+            set { if (SetProperty(ref _isTemperatureVisible, value, nameof(IsTemperatureVisible))) UpdateSeriesVisibility(); }
         }
 
         public bool ShowConductivity
         {
-            get => _showConductivity;
-            set { if (SetProperty(ref _showConductivity, value)) UpdateSeriesVisibility(); }
+            get => _isConductivityVisible;
+            set { if (SetProperty(ref _isConductivityVisible, value, nameof(IsConductivityVisible))) UpdateSeriesVisibility(); }
         }
 
         public bool ShowSalinity
         {
-            get => _showSalinity;
-            set { if (SetProperty(ref _showSalinity, value)) UpdateSeriesVisibility(); }
+            get => _isSalinityVisible;
+            set { if (SetProperty(ref _isSalinityVisible, value, nameof(IsSalinityVisible))) UpdateSeriesVisibility(); }
         }
 
         public bool ShowDensity
         {
-            get => _showDensity;
-            set { if (SetProperty(ref _showDensity, value)) UpdateSeriesVisibility(); }
+            get => _isDensityVisible;
+            set { if (SetProperty(ref _isDensityVisible, value, nameof(IsDensityVisible))) UpdateSeriesVisibility(); }
         }
 
         public bool ShowSoundVelocity
         {
-            get => _showSoundVelocity;
-            set { if (SetProperty(ref _showSoundVelocity, value)) UpdateSeriesVisibility(); }
+            get => _isSoundVelocityVisible;
+            set { if (SetProperty(ref _isSoundVelocityVisible, value, nameof(IsSoundVelocityVisible))) UpdateSeriesVisibility(); }
         }
 
         /// <summary>是否实时模式（限制图表数据点数量）</summary>

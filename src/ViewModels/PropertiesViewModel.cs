@@ -219,22 +219,15 @@ namespace TELROTIA.ViewModels
         {
             get
             {
-                // Years outside 2000–2100 are treated as an unset clock. ToDateTime can still
-                // throw on an out-of-range month or day, which the catch turns into the same
+                // Years outside 2000–2100 are treated as an unset clock. ToDateTime returns
+                // DateTime.MinValue on an out-of-range month or day, which gives the same
                 // placeholder.
                 if (_rtcInfo.Year < 2000 || _rtcInfo.Year > 2100)
                 {
                     return "--:--:--";
                 }
-                try
-                {
-                    var dateTime = _rtcInfo.ToDateTime();
-                    return dateTime.ToString("yyyy-MM-dd HH:mm:ss");
-                }
-                catch
-                {
-                    return "--:--:--";
-                }
+                var dateTime = _rtcInfo.ToDateTime();
+                return dateTime == DateTime.MinValue ? "--:--:--" : dateTime.ToString("yyyy-MM-dd HH:mm:ss");
             }
         }
 

@@ -1,0 +1,94 @@
+using System.Collections.ObjectModel;
+using System.Linq;
+using TELROTIA.Helpers;
+
+namespace TELROTIA.Services
+{
+    /// <summary>
+    /// One measured channel that the plot, the data table and the recording can show. Ids of the
+    /// presets: "conductivity", "temperature", "pressure", "salinity", "soundvelocity",
+    /// "density"; extra sensors use "extra:" plus the sensor name.
+    /// </summary>
+    public class ChannelDef
+    {
+        public string Id { get; set; } = string.Empty;
+        public string Label { get; set; } = string.Empty;
+        public string Unit { get; set; } = string.Empty;
+        public string ColorHex { get; set; } = string.Empty;
+        public int Order { get; set; }
+    }
+
+    /// <summary>
+    /// The channel choices of this run, kept in memory. Both collections live as long as the
+    /// program and change in place, so subscribers and bindings stay attached.
+    /// </summary>
+    public class ChannelSettingsService
+    {
+        public static ChannelSettingsService Instance { get; } = new();
+
+        /// <summary>The channels shown now.</summary>
+        public ObservableCollection<ChannelDef> ActiveChannels { get; } = new();
+
+        /// <summary>Every channel that can be shown: the presets, then the extra sensors seen.</summary>
+        public ObservableCollection<ChannelDef> AllAvailableChannels { get; } = new();
+
+        private ChannelSettingsService()
+        {
+            foreach (var preset in new[]
+            {
+                Preset("conductivity", "ColConductivity", "mS/cm", "#0000FF", 1),
+                Preset("temperature", "ColTemperature", "°C", "#FF0000", 2),
+                Preset("pressure", "ColPressure", "dbar", "#008080", 3),
+                Preset("salinity", "ColSalinity", "PSU", "#800080", 4),
+                Preset("soundvelocity", "ColSoundVelocity", "m/s", "#008000", 5),
+                Preset("density", "ColDensity", "kg/m³", "#FF8C00", 6)
+            })
+            {
+                AllAvailableChannels.Add(preset);
+            }
+            ResetToDefault();
+        }
+
+        private static ChannelDef Preset(string id, string labelKey, string unit, string colorHex, int order)
+            => new() { Id = id, Label = Loc.T(labelKey), Unit = unit, ColorHex = colorHex, Order = order };
+
+        /// <summary>Shows a channel; a channel already shown is not added twice.</summary>
+        public void AddChannel(ChannelDef channel)
+        {
+            if (!ActiveChannels.Any(c => c.Id == channel.Id))
+                ActiveChannels.Add(channel);
+        }
+
+        public void RemoveChannel(string id)
+        {
+            var channel = ActiveChannels.FirstOrDefault(c => c.Id == id);
+            if (channel != null)
+                ActiveChannels.Remove(channel);
+        }
+
+        /// <summary>Makes an extra sensor's channel available and shows it.</summary>
+        public void AddDynamicChannel(ChannelDef channel)
+        {
+            if (!AllAvailableChannels.Any(c => c.Id == channel.Id))
+                AllAvailableChannels.Add(channel);
+            AddChannel(channel);
+        }
+
+        /// <summary>Takes an extra sensor's channel out of both collections.</summary>
+        public void RemoveDynamicChannel(string id)
+        {
+            RemoveChannel(id);
+            var channel = AllAvailableChannels.FirstOrDefault(c => c.Id == id);
+            if (channel != null)
+                AllAvailableChannels.Remove(channel);
+        }
+
+        /// <summary>Shows every available channel again, in their order.</summary>
+        public void ResetToDefault()
+        {
+            ActiveChannels.Clear();
+            foreach (var channel in AllAvailableChannels.OrderBy(c => c.Order))
+                ActiveChannels.Add(channel);
+        }
+    }
+}
