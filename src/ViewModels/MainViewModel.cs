@@ -950,7 +950,7 @@ public class MainViewModel : ObservableObject
         {
             _recordIndex++;
 
-            var cells = new List<string> { _recordIndex.ToString(), data.Timestamp.ToString("yyyy/MM/dd HH:mm:ss.fff") };
+            var cells = new List<string> { _recordIndex.ToString(), data.Timestamp.ToString("yyyy/MM/dd HH:mm:ss.fff", System.Globalization.CultureInfo.InvariantCulture) };
             cells.AddRange(_recordColumns.Select(c => c.selector(data)));
             // Style -1 applies to the Index and Time cells, and each data column uses its own
             // decimals. This list must stay the same length as the cells list.
