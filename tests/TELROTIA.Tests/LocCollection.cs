@@ -1,0 +1,7 @@
+using Xunit;
+
+namespace TELROTIA.Tests
+{
+    [CollectionDefinition("Loc", DisableParallelization = true)]
+    public class LocCollection {}
+}
