@@ -149,8 +149,7 @@ namespace TELROTIA.Services
                 // the next probe or the caller.
                 try
                 {
-                    if (_serialService.IsConnected)
-                        _serialService.Disconnect();
+                    _serialService.Disconnect();
                 }
                 catch
                 {

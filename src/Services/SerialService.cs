@@ -991,7 +991,7 @@ namespace TELROTIA.Services
             }
             catch (TimeoutException)
             {
-                writeError = Loc.T("");
+                writeError = Loc.T("Svc_MsgWriteTimeout");
                 try { port.DiscardOutBuffer(); } catch { }
             }
             catch (Exception ex)
