@@ -15,18 +15,21 @@ namespace TELROTIA.Protocols
     /// 4       N     body: cmd, sub, payload...
     /// 4+N     2     CRC-16/CCITT-FALSE (poly 0x1021, init 0xFFFF) over the length and body
     ///               bytes, big-endian
+    /// 6+N     1     0xA5  end
     /// </code>
-    /// The sync bytes are not printable ASCII, so the JSON assembler reading the same stream drops
-    /// a frame it sees. Bytes outside a frame (JSON text, noise) are skipped; a frame whose CRC
+    /// The sync and end bytes are not printable ASCII, so the JSON assembler reading the same
+    /// stream drops a frame it sees, even one whose body or CRC holds a '{'. Bytes outside a frame (JSON text, noise) are skipped; a frame whose CRC
     /// does not match is reported through ErrorOccurred and the search resumes one byte after its
-    /// first sync byte.
+    /// first sync byte. A frame without its end byte counts as failing its CRC.
     /// </summary>
     public class BinaryFrameParser
     {
         private const byte Sync1 = 0xAA;
         private const byte Sync2 = 0x55;
+        private const byte End = 0xA5;
         private const int HeaderSize = 4;
         private const int CrcSize = 2;
+        private const int TrailerSize = CrcSize + 1;
         private const int MinBodyLength = 2;
         private const int MaxBodyLength = 1024;
 
@@ -94,12 +97,12 @@ namespace TELROTIA.Protocols
                 _buffer.RemoveAt(0);
                 return true;
             }
-            if (_buffer.Count < HeaderSize + length + CrcSize)
+            if (_buffer.Count < HeaderSize + length + TrailerSize)
                 return false;
 
-            var frame = _buffer.GetRange(0, HeaderSize + length + CrcSize).ToArray();
+            var frame = _buffer.GetRange(0, HeaderSize + length + TrailerSize).ToArray();
             ushort expected = (ushort)((frame[HeaderSize + length] << 8) | frame[HeaderSize + length + 1]);
-            if (Crc16(frame, 2, length + 2) != expected)
+            if (Crc16(frame, 2, length + 2) != expected || frame[^1] != End)
             {
                 _buffer.RemoveAt(0);
                 ErrorOccurred?.Invoke(this, Loc.T("Svc_MsgFrameChecksumError", frame[HeaderSize], length));
@@ -118,7 +121,7 @@ namespace TELROTIA.Protocols
             if (body.Length < MinBodyLength || body.Length > MaxBodyLength)
                 throw new ArgumentException("Body length out of range", nameof(body));
 
-            var frame = new byte[HeaderSize + body.Length + CrcSize];
+            var frame = new byte[HeaderSize + body.Length + TrailerSize];
             frame[0] = Sync1;
             frame[1] = Sync2;
             frame[2] = (byte)(body.Length >> 8);
@@ -127,6 +130,7 @@ namespace TELROTIA.Protocols
             ushort crc = Crc16(frame, 2, body.Length + 2);
             frame[HeaderSize + body.Length] = (byte)(crc >> 8);
             frame[HeaderSize + body.Length + 1] = (byte)(crc & 0xFF);
+            frame[^1] = End;
             return frame;
         }
 

@@ -71,5 +71,23 @@ namespace TELROTIA.Tests
             _parser.ProcessBytes(frame);
             Assert.Single(_bodies);
         }
+
+        [Fact]
+        public void JsonReplyAfterAFrameWhoseCrcHoldsABraceStillArrives()
+        {
+            var frame = Enumerable.Range(0, 65536)
+                .Select(i => _parser.BuildFrame(0x04, 0x01, new[] { (byte)i, (byte)(i >> 8) }))
+                .First(f => f[^2] == (byte)'{');
+            var json = new JsonProtocolHandler();
+            var types = new List<string>();
+            json.JsonReceived += (_, e) => types.Add(e.Type);
+
+            var stream = frame.Concat(Encoding.ASCII.GetBytes("{\"Type\":\"GSDR\"}")).ToArray();
+            _parser.ProcessBytes(stream);
+            json.ProcessBytes(stream);
+
+            Assert.Single(_bodies);
+            Assert.Equal(new[] { "GSDR" }, types);
+        }
     }
 }
