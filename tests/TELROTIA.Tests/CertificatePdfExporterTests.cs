@@ -2,6 +2,7 @@ using System.Globalization;
 using TELROTIA.Helpers;
 using TELROTIA.Models;
 using TELROTIA.Services;
+using TELROTIA.ViewModels;
 using UglyToad.PdfPig;
 using Xunit;
 
@@ -29,6 +30,8 @@ namespace TELROTIA.Tests
             Assert.Contains("CTD-20417", text);
             Assert.All(lines, l => Assert.Contains(l, text));
             Assert.All(lines, l => Assert.Contains(l, doc.Information.Keywords));
+            var imported = CalibrationViewModel.ExtractCertificateText(file);
+            Assert.All(lines, l => Assert.Contains(l, imported));
         }
 
         [Theory]
