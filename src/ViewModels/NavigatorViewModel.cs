@@ -890,12 +890,12 @@ namespace TELROTIA.ViewModels
                 return -1;
             }
 
-            int iCond = FindHeader("电导率", "Conductivity");
-            int iTemp = FindHeader("温度", "Temperature");
-            int iPress = FindHeader("压力", "Pressure");
-            int iSal = FindHeader("盐度", "Salinity");
-            int iSoundVel = FindHeader("声速", "Sound Velocity", "SoundVelocity");
-            int iDens = FindHeader("密度", "Density");
+            int iCond = FindHeader("电导率", "Conductivity", "Электропроводность");
+            int iTemp = FindHeader("温度", "Temperature", "Температура");
+            int iPress = FindHeader("压力", "Pressure", "Давление");
+            int iSal = FindHeader("盐度", "Salinity", "Солёность");
+            int iSoundVel = FindHeader("声速", "Sound Velocity", "SoundVelocity", "Скорость звука");
+            int iDens = FindHeader("密度", "Density", "Плотность");
 
             // Mapping columns by header applies only to the template layout. Once any known column
             // is found, missing ones read as 0.
