@@ -1,6 +1,7 @@
 using System.Globalization;
 using TELROTIA.Helpers;
 using TELROTIA.Models;
+using TELROTIA.Protocols;
 using TELROTIA.Services;
 using TELROTIA.ViewModels;
 using UglyToad.PdfPig;
@@ -30,8 +31,15 @@ namespace TELROTIA.Tests
             Assert.Contains("CTD-20417", text);
             Assert.All(lines, l => Assert.Contains(l, text));
             Assert.All(lines, l => Assert.Contains(l, doc.Information.Keywords));
-            var imported = CalibrationViewModel.ExtractCertificateText(file);
-            Assert.All(lines, l => Assert.Contains(l, imported));
+        }
+
+        /// <summary>The calibration page's import: the certificate's text read back into the coefficient fields.</summary>
+        private static CalibrationViewModel Import(string file, bool cdom)
+        {
+            var vm = new CalibrationViewModel(new SerialService(new BinaryFrameParser(), new JsonProtocolHandler()));
+            var text = CalibrationViewModel.ExtractCertificateText(file);
+            Assert.NotNull(cdom ? vm.ApplyCdomCoefficientText(text) : vm.ApplyCoefficientText(text));
+            return vm;
         }
 
         [Theory]
@@ -49,10 +57,15 @@ namespace TELROTIA.Tests
                 var cal = new CalibrationParams { Tp = Values("TX"), Cp = Values("CX"), Dp = Values("PX") };
                 CertificatePdfExporter.Export(ctd, cal, "CTD-20417", "2.1.0", "CTD", Loc.Current);
                 AssertReadsBack(ctd, @"HL-CC-CTD-\d{8}-417", CtdLines);
+                var imported = Import(ctd, cdom: false);
+                Assert.Equal(new[] { "1.234568E+04", "2.500000E+00" }, new[] { imported.TempCoef1Text, imported.TempCoef4Text });
+                Assert.Equal(new[] { "-4.500000E+01", "1.000000E+150" }, new[] { imported.CondCoef1Text, imported.DepthCoef4Text });
 
                 var cdom = Path.Combine(dir.FullName, "cdom.pdf");
                 CertificatePdfExporter.ExportCdom(cdom, 1.25, -0.03, "CTD-20417", "2.1.0", Loc.Current);
                 AssertReadsBack(cdom, @"HL-CC-SEN-\d{8}-417", new[] { "A= 1.250000E+00", "B= -3.000000E-02" });
+                var cdomImported = Import(cdom, cdom: true);
+                Assert.Equal(new[] { "1.250000E+00", "-3.000000E-02" }, new[] { cdomImported.CdomAText, cdomImported.CdomBText });
             }
             finally
             {
