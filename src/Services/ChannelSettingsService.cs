@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using TELROTIA.Helpers;
@@ -9,10 +10,19 @@ namespace TELROTIA.Services
     /// presets: "conductivity", "temperature", "pressure", "salinity", "soundvelocity",
     /// "density"; extra sensors use "extra:" plus the sensor name.
     /// </summary>
-    public class ChannelDef
+    public class ChannelDef : ObservableObject
     {
+        private string _label = string.Empty;
+
         public string Id { get; set; } = string.Empty;
-        public string Label { get; set; } = string.Empty;
+
+        /// <summary>Shown text; a preset's label follows the language.</summary>
+        public string Label
+        {
+            get => _label;
+            set => SetProperty(ref _label, value);
+        }
+
         public string Unit { get; set; } = string.Empty;
         public string ColorHex { get; set; } = string.Empty;
         public int Order { get; set; }
@@ -32,6 +42,9 @@ namespace TELROTIA.Services
         /// <summary>Every channel that can be shown: the presets, then the extra sensors seen.</summary>
         public ObservableCollection<ChannelDef> AllAvailableChannels { get; } = new();
 
+        /// <summary>The Loc key of each preset's label.</summary>
+        private readonly Dictionary<ChannelDef, string> _presetLabelKeys = new();
+
         private ChannelSettingsService()
         {
             foreach (var preset in new[]
@@ -47,10 +60,19 @@ namespace TELROTIA.Services
                 AllAvailableChannels.Add(preset);
             }
             ResetToDefault();
+            Loc.LanguageChanged += () =>
+            {
+                foreach (var (channel, labelKey) in _presetLabelKeys)
+                    channel.Label = Loc.T(labelKey);
+            };
         }
 
-        private static ChannelDef Preset(string id, string labelKey, string unit, string colorHex, int order)
-            => new() { Id = id, Label = Loc.T(labelKey), Unit = unit, ColorHex = colorHex, Order = order };
+        private ChannelDef Preset(string id, string labelKey, string unit, string colorHex, int order)
+        {
+            var preset = new ChannelDef { Id = id, Label = Loc.T(labelKey), Unit = unit, ColorHex = colorHex, Order = order };
+            _presetLabelKeys[preset] = labelKey;
+            return preset;
+        }
 
         /// <summary>Shows a channel; a channel already shown is not added twice.</summary>
         public void AddChannel(ChannelDef channel)

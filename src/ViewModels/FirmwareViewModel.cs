@@ -611,7 +611,7 @@ namespace TELROTIA.ViewModels
                 OnlinePercent = 0;
                 SetOnlineStatus("Fw_OnlineDownloading");
 
-                IProgress<double> progress = new Progress<double>(v => OnlinePercent = v);
+                IProgress<double> progress = new Progress<double>(v => OnlinePercent = v / 100.0);
                 // The Progress<double> is created here, on the UI thread, before Task.Run, so its
                 // callbacks are posted back to that thread and OnlinePercent is set there even
                 // though the download itself runs on a pool thread.

@@ -617,7 +617,7 @@ public class MainViewModel : ObservableObject
 
             // Pressure and Depth both take p.Depth, because the data point carries pressure in
             // Depth, as the import mapping and the recording's pressure column also assume.
-            var dataRecords = dataPoints.Select(p => new DataRecord
+            var dataRecords = dataPoints.Select((p, i) => new DataRecord
             {
                 Timestamp = p.Timestamp,
                 Temperature = p.Temperature,
@@ -627,7 +627,7 @@ public class MainViewModel : ObservableObject
                 Salinity = p.Salinity,
                 SoundVelocity = p.SoundVelocity,
                 Density = p.Density,
-                SampleIndex = p.SampleIndex
+                SampleIndex = i + 1
             }).ToList();
 
             var saveFileDialog = new Microsoft.Win32.SaveFileDialog

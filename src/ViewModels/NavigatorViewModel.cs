@@ -844,7 +844,7 @@ namespace TELROTIA.ViewModels
             }
             catch (Exception ex)
             {
-                error = Loc.T("Nav_LoadDatasetFailed", ex.Message);
+                error = ex.Message;
                 return null;
             }
             // Each sheet row becomes one comma-joined line so that CSV and Excel share one parser.

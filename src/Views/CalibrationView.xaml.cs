@@ -11,8 +11,8 @@ namespace TELROTIA.Views;
 
 public partial class CalibrationView : UserControl
 {
-    // WPF TextBox 无内置数字过滤:拦截含非数字(除 '.')的输入/粘贴。
-    private static readonly Regex FitNumberPattern = new(@"^[0-9]*(\.[0-9]*)?$", RegexOptions.Compiled);
+    // WPF TextBox 无内置数字过滤:拦截含非数字(除 '.' 与开头的一个 '-')的输入/粘贴。
+    private static readonly Regex FitNumberPattern = new(@"^-?[0-9]*(\.[0-9]*)?$", RegexOptions.Compiled);
 
     public CalibrationView()
     {

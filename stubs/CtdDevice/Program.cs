@@ -26,7 +26,7 @@ namespace TELROTIA.Stubs
                 int.Parse(options.GetValueOrDefault("days", "0"), CultureInfo.InvariantCulture),
                 options.GetValueOrDefault("id", "CTD00001"),
                 int.Parse(options.GetValueOrDefault("kind", "162"), CultureInfo.InvariantCulture),
-                options.GetValueOrDefault("version", "1.2.0"));
+                options.GetValueOrDefault("version", "1.2.1"));
             device.Start();
             Console.WriteLine(OperatingSystem.IsLinux()
                 ? $"CTD instrument on {device.PortName}: connect the program to {device.PortName} (LD_PRELOAD=ptyshim.so)"

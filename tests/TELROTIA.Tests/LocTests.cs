@@ -1,5 +1,6 @@
 using System.Text.RegularExpressions;
 using TELROTIA.Helpers;
+using TELROTIA.Services;
 using Xunit;
 
 namespace TELROTIA.Tests
@@ -12,6 +13,8 @@ namespace TELROTIA.Tests
         {
             int raised = 0;
             void OnChanged() => raised++;
+            var conductivity = ChannelSettingsService.Instance.AllAvailableChannels.First(c => c.Id == "conductivity");
+            string chineseLabel = conductivity.Label;
             Loc.LanguageChanged += OnChanged;
             try
             {
@@ -21,12 +24,15 @@ namespace TELROTIA.Tests
                 Assert.Equal("en-US", Loc.Current);
                 Assert.NotEqual(chinese, Loc.T("StatusReady"));
                 Assert.NotEqual("StatusReady", Loc.T("StatusReady"));
+                Assert.Equal(Loc.T("ColConductivity"), conductivity.Label);
+                Assert.NotEqual(chineseLabel, conductivity.Label);
             }
             finally
             {
                 Loc.LanguageChanged -= OnChanged;
                 Loc.SetLanguage("zh-CN");
             }
+            Assert.Equal(chineseLabel, conductivity.Label);
         }
 
         [Fact]

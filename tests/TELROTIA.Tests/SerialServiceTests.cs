@@ -70,7 +70,7 @@ namespace TELROTIA.Tests
             Assert.InRange(point.Salinity, 25, 45);
             Assert.InRange(point.SoundVelocity, 1450, 1550);
             Assert.Equal(new[] { "CDOM", "pH" }, point.ExtraSensors.Keys.Order());
-            Assert.Equal(("CTD00001", "V1.2.0", 162), (device.DeviceID, device.FirmwareVersion, device.DeviceTypeCode));
+            Assert.Equal(("CTD00001", "V1.2.1", 162), (device.DeviceID, device.FirmwareVersion, device.DeviceTypeCode));
             _serial.Disconnect();
             Assert.False(_serial.IsConnected);
             Assert.Equal(new[] { true, false }, states);
@@ -117,10 +117,15 @@ namespace TELROTIA.Tests
             Assert.True(await _serial.SetOtherSampleModeAsync(600, 60, 8));
             var burst = await Reply<OtherSampleModeConfig>(h => _serial.OtherSampleModeConfigReceived += h, _serial.GetOtherSampleModeAsync);
             Assert.Equal((12, 600, 60, 8), (burst.Mode, burst.BurstPeriod, burst.BurstDur, burst.BurstHz));
+            Assert.Equal(12, (await Reply<DeviceInfo>(h => _serial.DeviceInfoUpdated += h, _serial.RequestBasicDataAsync)).SampleMode);
 
             Assert.True(await _serial.SetZoneSampleModeAsync(0, 10, 8, 10, 50, 4, 50, 200, 2, 1));
             Assert.Equal(new OtherSampleModeConfig(11, 600, 60, 8, 0, 10, 8, 10, 50, 4, 50, 200, 2, 1),
                 await Reply<OtherSampleModeConfig>(h => _serial.OtherSampleModeConfigReceived += h, _serial.GetOtherSampleModeAsync));
+            Assert.Equal(11, (await Reply<DeviceInfo>(h => _serial.DeviceInfoUpdated += h, _serial.RequestBasicDataAsync)).SampleMode);
+
+            Assert.True(await _serial.SetSampleModeHzAsync(0, 4));
+            Assert.Equal(0, (await Reply<OtherSampleModeConfig>(h => _serial.OtherSampleModeConfigReceived += h, _serial.GetOtherSampleModeAsync)).Mode);
 
             Assert.True(await _serial.SetSurpriseSampleDWAsync(1, 2, 0.5, 16));
             Assert.Equal(new SurpriseSampleDWConfig(1, 2, 0.5, 16),
@@ -164,7 +169,7 @@ namespace TELROTIA.Tests
 
         [Theory]
         [InlineData("1.3.1", "ResetNotice UpdateAccepted BlockSent BlockSent BlockSent TransferComplete")]
-        [InlineData("1.2.0", "ResetNotice AlreadyUpToDate")]
+        [InlineData("1.2.1", "ResetNotice AlreadyUpToDate")]
         [InlineData("2.0.0", "ResetNotice VersionIncompatible")]
         public async Task FirmwareUpgradeFromFile(string version, string states)
         {
