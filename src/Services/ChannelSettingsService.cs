@@ -60,11 +60,13 @@ namespace TELROTIA.Services
                 AllAvailableChannels.Add(preset);
             }
             ResetToDefault();
-            Loc.LanguageChanged += () =>
-            {
-                foreach (var (channel, labelKey) in _presetLabelKeys)
-                    channel.Label = Loc.T(labelKey);
-            };
+            Loc.LanguageChanged += OnLanguageChanged;
+        }
+
+        private void OnLanguageChanged()
+        {
+            foreach (var (channel, labelKey) in _presetLabelKeys)
+                channel.Label = Loc.T(labelKey);
         }
 
         private ChannelDef Preset(string id, string labelKey, string unit, string colorHex, int order)

@@ -306,12 +306,12 @@ internal sealed class Renderer
         }
         TotalPages = _pages.Count;
         // The footers go on last, when the number of pages is known.
-        foreach (var (page, section) in _pages)
+        for (int n = 0; n < _pages.Count; n++)
         {
-            (_page, _section) = (page, section);
-            PageNumber = _pages.IndexOf((page, section)) + 1;
-            var height = section.FooterSlot.Height(this, section.Width);
-            section.FooterSlot.Draw(this, section.Left, section.Bottom + height, section.Width, height, false);
+            (_page, _section) = _pages[n];
+            PageNumber = n + 1;
+            var height = _section.FooterSlot.Height(this, _section.Width);
+            _section.FooterSlot.Draw(this, _section.Left, _section.Bottom + height, _section.Width, height, false);
         }
         var metadata = document.Metadata;
         _builder.DocumentInformation.Title = metadata.Title;
