@@ -7,7 +7,16 @@ using Xunit;
 
 namespace TELROTIA.Tests
 {
+    /// <summary>
+    /// The serial tests run alone: the device answers on its own clock, and the program's 50 ms wait
+    /// before it listens to the bootloader must not be stretched past the device's reboot time by
+    /// other tests holding the thread pool.
+    /// </summary>
+    [CollectionDefinition("Serial", DisableParallelization = true)]
+    public class SerialCollection { }
+
     /// <summary>The device jobs through SerialService, against the stand-in instrument on its own line.</summary>
+    [Collection("Serial")]
     public class SerialServiceTests : IDisposable
     {
         private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(10);
