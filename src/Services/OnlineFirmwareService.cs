@@ -311,7 +311,8 @@ namespace TELROTIA.Services
                 dispositionName = dispositionName.Trim().Trim('"');
             }
             string fileName = SanitizeFileName(
-                dispositionName ?? entry.File ?? $"PV{entry.Version}.bin");
+                !string.IsNullOrEmpty(dispositionName) ? dispositionName
+                : !string.IsNullOrEmpty(entry.File) ? entry.File : $"PV{entry.Version}.bin");
             string localPath = Path.Combine(CacheDir, fileName);
 
             // If already cached and checksum matches, skip download
@@ -362,8 +363,8 @@ namespace TELROTIA.Services
             if (Uri.TryCreate(entry.File, UriKind.Absolute, out var absFile))
                 return absFile.ToString();
 
-            // Relative path — resolve against manifest URL
-            string localPath = !string.IsNullOrEmpty(entry.File) ? entry.File : entry.Url;
+            // Relative path (the url with its folders, else the file name) — resolve against manifest URL
+            string localPath = entry.EffectiveUrl;
             if (string.IsNullOrEmpty(localPath))
                 throw new InvalidOperationException("Firmware entry has no download URL");
 
@@ -399,6 +400,7 @@ namespace TELROTIA.Services
 
                 return true; // No checksum provided — trust size only
             }
+            catch (OperationCanceledException) { throw; }
             catch { return false; }
         }
 

@@ -13,6 +13,8 @@ namespace TELROTIA.Services
         private double _simDepth, _simPressure;
         private bool _isRunning;
         private readonly System.Random _rng = new();
+        /// <summary>Timer callbacks overlap while a subscriber is slow; ticks take this lock so they run one at a time.</summary>
+        private readonly object _tickLock = new();
 
         public SimulationMode Mode { get; private set; }
         /// <summary>
@@ -99,57 +101,66 @@ namespace TELROTIA.Services
 
         private void OnProfileTick(object? state)
         {
-            if (!_isRunning || Mode != SimulationMode.Profile) return;
-            _tickCount++;
-            // Only the timestamp is scaled by TimeScale; depth grows in real time. With the
-            // defaults (200 ms, TimeScale 60), tick 10 gives 120 s of simulated time and 10 × 0.2
-            // × 1.0 = 2 m of depth.
-            double elapsedSec = _tickCount * (SampleIntervalMs / 1000.0) * TimeScale;
-            _simDepth = Math.Min(_tickCount * (SampleIntervalMs / 1000.0) * DescentRate, MaxDepth);
-            // For example, 100 m gives 101.97.
-            _simPressure = _simDepth * 1.019716; // depth to pressure
+            lock (_tickLock)
+            {
+                if (!_isRunning || Mode != SimulationMode.Profile) return;
+                _tickCount++;
+                // Only the timestamp is scaled by TimeScale; depth grows in real time. With the
+                // defaults (200 ms, TimeScale 60), tick 10 gives 120 s of simulated time and 10 × 0.2
+                // × 1.0 = 2 m of depth.
+                double elapsedSec = _tickCount * (SampleIntervalMs / 1000.0) * TimeScale;
+                _simDepth = Math.Min(_tickCount * (SampleIntervalMs / 1000.0) * DescentRate, MaxDepth);
+                // For example, 100 m gives 101.97.
+                _simPressure = _simDepth * 1.019716; // depth to pressure
 
-            var point = GenerateProfileData(_simDepth, _simPressure, elapsedSec);
-            DataGenerated?.Invoke(this, point);
+                var point = GenerateProfileData(_simDepth, _simPressure, elapsedSec);
+                DataGenerated?.Invoke(this, point);
 
-            // Math.Min clamps depth to MaxDepth, so the last point emitted is exactly at MaxDepth
-            // before the run stops. At 1 m/s and 200 ms, 2000 m takes 10000 ticks.
-            if (_simDepth >= MaxDepth)
-                Stop();
+                // Math.Min clamps depth to MaxDepth, so the last point emitted is exactly at MaxDepth
+                // before the run stops. At 1 m/s and 200 ms, 2000 m takes 10000 ticks.
+                if (_simDepth >= MaxDepth)
+                    Stop();
+            }
         }
 
         private void OnMooringTick(object? state)
         {
-            if (!_isRunning || Mode != SimulationMode.Mooring) return;
-            _tickCount++;
-            // For example, tick 300 with 200 ms and TimeScale 60 gives 300 × 0.2 × 60 / 60 = 300
-            // min, which is 5 h.
-            double elapsedMin = _tickCount * (SampleIntervalMs / 1000.0) * TimeScale / 60.0;
-            double elapsedHours = elapsedMin / 60.0;
+            lock (_tickLock)
+            {
+                if (!_isRunning || Mode != SimulationMode.Mooring) return;
+                _tickCount++;
+                // For example, tick 300 with 200 ms and TimeScale 60 gives 300 × 0.2 × 60 / 60 = 300
+                // min, which is 5 h.
+                double elapsedMin = _tickCount * (SampleIntervalMs / 1000.0) * TimeScale / 60.0;
+                double elapsedHours = elapsedMin / 60.0;
 
-            // Mooring simulation: slow depth oscillation plus noise
-            _simDepth = MooringDepth + 5.0 * Math.Sin(elapsedMin * 0.1) + (_rng.NextDouble() * 2.0 - 1.0);
-            // The depth above stays within MooringDepth ± 6 m: ±5 from the sine and ±1 from noise.
-            _simPressure = _simDepth * 1.019716;
+                // Mooring simulation: slow depth oscillation plus noise
+                _simDepth = MooringDepth + 5.0 * Math.Sin(elapsedMin * 0.1) + (_rng.NextDouble() * 2.0 - 1.0);
+                // The depth above stays within MooringDepth ± 6 m: ±5 from the sine and ±1 from noise.
+                _simPressure = _simDepth * 1.019716;
 
-            var point = GenerateMooringData(_simDepth, _simPressure, elapsedHours);
-            DataGenerated?.Invoke(this, point);
+                var point = GenerateMooringData(_simDepth, _simPressure, elapsedHours);
+                DataGenerated?.Invoke(this, point);
+            }
         }
 
         private void OnSurfaceTick(object? state)
         {
-            if (!_isRunning || Mode != SimulationMode.Surface) return;
-            _tickCount++;
-            double elapsedSec = _tickCount * (SampleIntervalMs / 1000.0) * TimeScale;
-            double elapsedMin = elapsedSec / 60.0;
+            lock (_tickLock)
+            {
+                if (!_isRunning || Mode != SimulationMode.Surface) return;
+                _tickCount++;
+                double elapsedSec = _tickCount * (SampleIntervalMs / 1000.0) * TimeScale;
+                double elapsedMin = elapsedSec / 60.0;
 
-            // Surface water: gentle depth variation, high noise
-            _simDepth = 2.0 + (_rng.NextDouble() * 3.0);
-            // NextDouble is in [0, 1), so the depth above falls in [2, 5) m.
-            _simPressure = _simDepth * 1.019716;
+                // Surface water: gentle depth variation, high noise
+                _simDepth = 2.0 + (_rng.NextDouble() * 3.0);
+                // NextDouble is in [0, 1), so the depth above falls in [2, 5) m.
+                _simPressure = _simDepth * 1.019716;
 
-            var point = GenerateSurfaceData(_simDepth, _simPressure, elapsedMin);
-            DataGenerated?.Invoke(this, point);
+                var point = GenerateSurfaceData(_simDepth, _simPressure, elapsedMin);
+                DataGenerated?.Invoke(this, point);
+            }
         }
 
         private CTDDataPoint GenerateProfileData(double depth, double pressure, double elapsedSec)

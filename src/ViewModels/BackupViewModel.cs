@@ -707,10 +707,12 @@ namespace TELROTIA.ViewModels
 
         private bool CanExecuteStartBackup(object? parameter)
         {
-            // Start stays enabled during an enumerate-only run.
+            // Start stays enabled during an enumerate-only run, but not while a file list preview
+            // is awaited.
             return _serialService.IsConnected
                    && !string.IsNullOrEmpty(_backupDirectory)
-                   && (!_isBackupInProgress || _enumerateOnly);
+                   && (!_isBackupInProgress || _enumerateOnly)
+                   && _previewTcs is null;
         }
 
         private async void ExecuteStartBackup(object? parameter)
@@ -931,9 +933,8 @@ namespace TELROTIA.ViewModels
                 OnPropertyChanged(nameof(DownloadTimeText));
                 OnPropertyChanged(nameof(EstimatedTimeText));
                 OnPropertyChanged(nameof(BackupProgressLineText));
-                StatusMessage = stoppedByUser
-                    ? Loc.T("Nav_BackupStoppedStatus", finishedDays, totalDays, _backupDirectory)
-                    : Loc.T("Nav_BackupDoneStatus", finishedDays, _backupDirectory);
+                if (stoppedByUser) SetStatus("Nav_BackupStoppedStatus", finishedDays, totalDays, _backupDirectory);
+                else SetStatus("Nav_BackupDoneStatus", finishedDays, _backupDirectory);
                 LocalizedMessageBox.Show(
                     stoppedByUser
                         ? Loc.T("Nav_BackupStoppedMsg", finishedDays, totalDays, _backupDirectory)
@@ -1062,6 +1063,10 @@ namespace TELROTIA.ViewModels
                     });
 
                 SetStatus("Nav_StorageListComplete", DeviceFiles.Count);
+            }
+            catch
+            {
+                SetStatus("Nav_SendPreviewFailed");
             }
             finally
             {

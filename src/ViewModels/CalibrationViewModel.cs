@@ -1105,6 +1105,7 @@ namespace TELROTIA.ViewModels
             if (hasA) summary.Add($"A= {FormatCoef(_cdomA)}");
             if (hasB) summary.Add($"B= {FormatCoef(_cdomB)}");
             var result = Loc.T("Dev_CdomRecognizedAndFilled", string.Join(Loc.T("Dev_ListSeparator"), summary));
+            _statusKey = null;
             StatusMessage = result;
             return result;
         }
@@ -1370,7 +1371,10 @@ namespace TELROTIA.ViewModels
             // The completion source is registered before the command is sent. A reply that arrives
             // before the await starts is still routed to this read.
             _readCompletionSource = tcs;
-            if (!await _serialService.ReadCalibrationAsync(id))
+            bool sent;
+            try { sent = await _serialService.ReadCalibrationAsync(id); }
+            catch { _readCompletionSource = null; throw; }
+            if (!sent)
             {
                 _readCompletionSource = null;
                 return null;
@@ -1607,8 +1611,9 @@ namespace TELROTIA.ViewModels
                 });
             }
             var result = Loc.T("Dev_RecognizedAndFilled", string.Join(Loc.T("Dev_ListSeparator"), summary));
-            // This is set directly and not through SetStatus, so the summary text is not rebuilt
-            // by OnLanguageChanged.
+            // This is set directly and not through SetStatus, and the key is cleared, so the
+            // summary text is not rebuilt by OnLanguageChanged.
+            _statusKey = null;
             StatusMessage = result;
             return result;
         }
@@ -1618,12 +1623,12 @@ namespace TELROTIA.ViewModels
             try
             {
                 IsBusy = true;
-                SetStatus("Dev_SettingPressureZero");
                 if (LocalizedMessageBox.Show(Loc.T("Dev_PressureZeroConfirmCalib"), Loc.T("SetPressureZero"),
                         MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
                 {
                     return;
                 }
+                SetStatus("Dev_SettingPressureZero");
                 var ok = await _serialService.SetPressureZeroAsync();
                 SetStatus(ok ? "Dev_PressureZeroSuccess" : "Dev_PressureZeroFailed");
             }

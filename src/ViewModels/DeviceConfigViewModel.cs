@@ -562,14 +562,14 @@ namespace TELROTIA.ViewModels
                 // mode/Hz request below.
                 if (_samplingConfig.SampleMode == 2)
                 {
-                    await SetBurstSamplingAsync();
-                    await ApplySurpriseDWAfterModeSetAsync(2);
+                    if (await SetBurstSamplingAsync())
+                        await ApplySurpriseDWAfterModeSetAsync(2);
                     return;
                 }
                 if (_samplingConfig.SampleMode == 3)
                 {
-                    await SetZoneSamplingAsync();
-                    await ApplySurpriseDWAfterModeSetAsync(3);
+                    if (await SetZoneSamplingAsync())
+                        await ApplySurpriseDWAfterModeSetAsync(3);
                     return;
                 }
 
@@ -615,19 +615,19 @@ namespace TELROTIA.ViewModels
             }
         }
 
-        private async Task SetBurstSamplingAsync()
+        private async Task<bool> SetBurstSamplingAsync()
         {
             if (!TryParseHoursToSeconds(_burstPeriodHours, out var period))
             {
                 SetStatus("Dev_BurstHoursInvalid");
                 LocalizedMessageBox.Show(Loc.T("Dev_BurstHoursInvalid"), Loc.T("Warning"), MessageBoxButton.OK, MessageBoxImage.Warning);
-                return;
+                return false;
             }
             if (!TryParseSeconds(_burstDurSeconds, out var dur))
             {
                 SetStatus("Dev_BurstMinuteInvalid");
                 LocalizedMessageBox.Show(Loc.T("Dev_BurstMinuteInvalid"), Loc.T("Warning"), MessageBoxButton.OK, MessageBoxImage.Warning);
-                return;
+                return false;
             }
             // The index is clamped, so a stray value still sends a rate from 1 to 10.
             var hz = BurstHzValues[Math.Clamp(_selectedBurstHzIndex, 0, BurstHzValues.Length - 1)];
@@ -635,18 +635,19 @@ namespace TELROTIA.ViewModels
             if (!await _serialService.SetOtherSampleModeAsync(period, dur, hz))
             {
                 SetStatus("Dev_SetBurstModeFailed");
-                return;
+                return false;
             }
             SetStatus("Dev_SetBurstModeSuccess", FormatHoursText(period), FormatSecondsText(dur), hz);
+            return true;
         }
 
-        private async Task SetZoneSamplingAsync()
+        private async Task<bool> SetZoneSamplingAsync()
         {
             if (!Zone1Enabled && !Zone2Enabled && !Zone3Enabled)
             {
                 SetStatus("Dev_ZoneAllDisabled");
                 LocalizedMessageBox.Show(Loc.T("Dev_ZoneAllDisabled"), Loc.T("Warning"), MessageBoxButton.OK, MessageBoxImage.Warning);
-                return;
+                return false;
             }
 
             // A disabled zone is sent as start 0 and end 0, which the device treats as off.
@@ -676,13 +677,13 @@ namespace TELROTIA.ViewModels
                 {
                     SetStatus("Dev_ZoneEndMustGreater", zone.Name);
                     LocalizedMessageBox.Show(Loc.T("Dev_ZoneEndMustGreater", zone.Name), Loc.T("Warning"), MessageBoxButton.OK, MessageBoxImage.Warning);
-                    return;
+                    return false;
                 }
                 if (lastEnd >= 0 && zone.Start < lastEnd)
                 {
                     SetStatus("Dev_ZoneStartMustGreater", zone.Name);
                     LocalizedMessageBox.Show(Loc.T("Dev_ZoneStartMustGreater", zone.Name), Loc.T("Warning"), MessageBoxButton.OK, MessageBoxImage.Warning);
-                    return;
+                    return false;
                 }
                 lastEnd = zone.End;
             }
@@ -698,12 +699,13 @@ namespace TELROTIA.ViewModels
             if (!await _serialService.SetZoneSampleModeAsync(ds1, de1, hz1, ds2, de2, hz2, ds3, de3, hz3, defaultHz))
             {
                 SetStatus("Dev_SetZoneModeFailed");
-                return;
+                return false;
             }
 
             // The summary uses the values actually sent, including 0 for disabled zones.
             var summary = string.Join("；", FormatZoneItem(ds1, de1, hz1), FormatZoneItem(ds2, de2, hz2), FormatZoneItem(ds3, de3, hz3));
             SetStatus("Dev_SetZoneModeSuccess", summary + "；" + Loc.T("Dev_ZoneDefaultItem", defaultHz));
+            return true;
         }
 
         /// <summary>设备回报间歇(12)/分区(11)采样配置时同步到界面</summary>
@@ -1102,10 +1104,10 @@ namespace TELROTIA.ViewModels
             try
             {
                 IsBusy = true;
-                SetStatus("Dev_SettingPressureZero");
                 if (LocalizedMessageBox.Show(Loc.T("Dev_PressureZeroConfirm"), Loc.T("SetPressureZero"),
                         MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
                     return;
+                SetStatus("Dev_SettingPressureZero");
                 var ok = await _serialService.SetPressureZeroAsync();
                 SetStatus(ok ? "Dev_PressureZeroSuccess" : "Dev_PressureZeroFailed");
             }

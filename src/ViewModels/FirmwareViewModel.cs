@@ -65,6 +65,11 @@ namespace TELROTIA.ViewModels
         /// </summary>
         private string _noneText = Loc.T("Fw_OnlineNone");
         /// <summary>
+        /// This mirrors the "Unknown" device version, so OnLanguageChanged relabels it only while
+        /// no version has been read.
+        /// </summary>
+        private string _unknownText = Loc.T("Unknown");
+        /// <summary>
         /// This starts with the key matching _onlineStatusText's initial text, so the idle status
         /// is retranslated on a language switch.
         /// </summary>
@@ -421,6 +426,13 @@ namespace TELROTIA.ViewModels
                 OnlineLatestVersion = newNone;
             }
             _noneText = newNone;
+
+            string newUnknown = Loc.T("Unknown");
+            if (_currentFirmwareVersion == _unknownText)
+            {
+                CurrentFirmwareVersion = newUnknown;
+            }
+            _unknownText = newUnknown;
 
             // The notes are always taken from the latest entry, even when a history entry is
             // selected.

@@ -335,8 +335,10 @@ namespace TELROTIA.ViewModels
         
         private bool CanExecuteConnect(object parameter)
         {
-            // This reads the service's live state rather than the cached IsConnected property.
+            // This reads the service's live state rather than the cached IsConnected property. It
+            // is off while an auto-connect scan probes the ports.
             return !_serialService.IsConnected &&
+                   !IsAutoConnecting &&
                    !string.IsNullOrEmpty(SelectedPort) &&
                    SelectedBaudRate > 0;
         }
@@ -546,9 +548,9 @@ namespace TELROTIA.ViewModels
         
         private bool CanExecuteAutoConnect(object parameter)
         {
-            // This blocks a second auto-connect while one is running, as well as when already
-            // connected.
-            return !_serialService.IsConnected && !IsAutoConnecting;
+            // This blocks a second auto-connect while one is running, while a manual connect is
+            // probing, as well as when already connected.
+            return !_serialService.IsConnected && !IsAutoConnecting && !_serialService.IsConnectionTesting;
         }
         
         private async Task ExecuteAutoConnectAsync(object parameter)
@@ -601,7 +603,7 @@ namespace TELROTIA.ViewModels
                             }
                             else
                             {
-                                _serialService.Disconnect();
+                                await Task.Run(() => _serialService.Disconnect());
                             }
                         }
                     }
@@ -656,9 +658,12 @@ namespace TELROTIA.ViewModels
             if (dataset != null)
             {
                 // Paths are compared with exact, case-sensitive string equality, so the same path
-                // string is listed only once.
-                if (!DatasetList.Any(d => d.FilePath == dataset.FilePath))
+                // string is listed only once; opening it again replaces the listed entry.
+                var listed = DatasetList.FirstOrDefault(d => d.FilePath == dataset.FilePath);
+                if (listed == null)
                     DatasetList.Add(dataset);
+                else
+                    DatasetList[DatasetList.IndexOf(listed)] = dataset;
                 SelectedDataset = dataset;
             }
             else

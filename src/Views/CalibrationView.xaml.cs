@@ -22,10 +22,10 @@ public partial class CalibrationView : UserControl
     private void NumberTextBox_PreviewTextInput(object sender, TextCompositionEventArgs e)
     {
         // Worked case: text "3.1" plus typed "4" gives "3.14" and passes; plus "." gives "3.1."
-        // and is blocked.
+        // and is blocked, unless the selection it replaces holds the dot.
         if (sender is not TextBox tb) return;
-        // 预览状态下合成:当前文本 + 即将输入的字符必须仍是合法数字串
-        e.Handled = !FitNumberPattern.IsMatch(tb.Text + e.Text);
+        // 预览状态下合成:当前文本的选区换成即将输入的字符后必须仍是合法数字串
+        e.Handled = !FitNumberPattern.IsMatch(tb.Text.Remove(tb.SelectionStart, tb.SelectionLength).Insert(tb.SelectionStart, e.Text));
     }
 
     private void NumberTextBox_Pasting(object sender, DataObjectPastingEventArgs e)
@@ -38,11 +38,12 @@ public partial class CalibrationView : UserControl
         // Trimming lets a copied value with a trailing newline, such as "2.5\r\n", go in as "2.5".
         var trimmed = pasted.Trim();
         if (!FitNumberPattern.IsMatch(trimmed)) return;
-        // The pasted piece must match on its own and also appended to the current text, so pasting
+        // The pasted piece must match on its own and also in place of the selection, so pasting
         // ".3" into "1.2" is refused because of the second dot.
-        if (!FitNumberPattern.IsMatch(tb.Text + trimmed)) return;
-        var caret = tb.CaretIndex;
-        tb.Text = tb.Text.Insert(caret, trimmed);
+        var caret = tb.SelectionStart;
+        var result = tb.Text.Remove(caret, tb.SelectionLength).Insert(caret, trimmed);
+        if (!FitNumberPattern.IsMatch(result)) return;
+        tb.Text = result;
         // The caret lands after the inserted text, as a normal paste would leave it.
         tb.CaretIndex = caret + trimmed.Length;
     }

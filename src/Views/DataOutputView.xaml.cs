@@ -86,6 +86,8 @@ public partial class DataOutputView : UserControl
             old.Records.CollectionChanged -= OnRecordsChanged;
             old.ExtraColumns.CollectionChanged -= OnExtraColumnsChanged;
             old.ExtraColumnVisibilityChanged -= OnExtraColumnVisibilityChanged;
+            // Its extra columns go too, so the new view model's channels get their own columns.
+            OnExtraColumnsChanged(old.ExtraColumns, new System.Collections.Specialized.NotifyCollectionChangedEventArgs(System.Collections.Specialized.NotifyCollectionChangedAction.Reset));
         }
         if (e.NewValue is DataOutputViewModel vm)
         {

@@ -38,6 +38,9 @@ namespace TELROTIA.Views
         /// </summary>
         private bool _updating;
 
+        /// <summary>The window whose handlers OpenPopup attached; at Unloaded the control can no longer find it.</summary>
+        private Window? _popupWindow;
+
         public DateTimePickerControl()
         {
             InitializeComponent();
@@ -103,7 +106,7 @@ namespace TELROTIA.Views
             if (PART_Popup.IsOpen) return;
             SyncAllFromValue();
             PART_Popup.IsOpen = true;
-            var win = Window.GetWindow(this);
+            var win = _popupWindow = Window.GetWindow(this);
             if (win != null)
             {
                 win.PreviewMouseLeftButtonDown += Window_PreviewMouseDown;
@@ -115,7 +118,8 @@ namespace TELROTIA.Views
         {
             if (!PART_Popup.IsOpen) return;
             PART_Popup.IsOpen = false;
-            var win = Window.GetWindow(this);
+            var win = _popupWindow;
+            _popupWindow = null;
             if (win != null)
             {
                 win.PreviewMouseLeftButtonDown -= Window_PreviewMouseDown;

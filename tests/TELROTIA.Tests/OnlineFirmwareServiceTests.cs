@@ -73,6 +73,14 @@ namespace TELROTIA.Tests
             Assert.Equal(_latest, File.ReadAllBytes(await _service.DownloadAsync(entry, null, source)));
         }
 
+        [Fact]
+        public async Task RelativeUrlIsDownloadedWithItsFolders()
+        {
+            var (entry, _) = await LatestAsync(true);
+            entry.Url = "firmware/" + entry.File;
+            Assert.Equal(_latest, File.ReadAllBytes(await _service.DownloadAsync(entry, null, _server.BaseUrl)));
+        }
+
         [Theory]
         [InlineData(true)]
         [InlineData(false)]
