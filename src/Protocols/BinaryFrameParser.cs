@@ -18,9 +18,10 @@ namespace TELROTIA.Protocols
     /// 6+N     1     0xA5  end
     /// </code>
     /// The sync and end bytes are not printable ASCII, so the JSON assembler reading the same
-    /// stream drops a frame it sees, even one whose body or CRC holds a '{'. Bytes outside a frame (JSON text, noise) are skipped; a frame whose CRC
-    /// does not match is reported through ErrorOccurred and the search resumes one byte after its
-    /// first sync byte. A frame without its end byte counts as failing its CRC.
+    /// stream drops a frame it sees, even one whose body or CRC holds a '{'. Bytes outside a frame
+    /// (JSON text, noise) are skipped; a frame whose CRC does not match is reported through
+    /// ErrorOccurred and the search resumes one byte after its first sync byte. A frame without
+    /// its end byte counts as failing its CRC.
     /// </summary>
     public class BinaryFrameParser
     {

@@ -25,7 +25,7 @@ public partial class CalibrationView : UserControl
         // and is blocked, unless the selection it replaces holds the dot.
         if (sender is not TextBox tb) return;
         // 预览状态下合成:当前文本的选区换成即将输入的字符后必须仍是合法数字串
-        e.Handled = !FitNumberPattern.IsMatch(tb.Text.Remove(tb.SelectionStart, tb.SelectionLength).Insert(tb.SelectionStart, e.Text));
+        e.Handled = !FitNumberPattern.IsMatch(WithSelectionReplaced(tb, e.Text));
     }
 
     private void NumberTextBox_Pasting(object sender, DataObjectPastingEventArgs e)
@@ -41,12 +41,16 @@ public partial class CalibrationView : UserControl
         // The pasted piece must match on its own and also in place of the selection, so pasting
         // ".3" into "1.2" is refused because of the second dot.
         var caret = tb.SelectionStart;
-        var result = tb.Text.Remove(caret, tb.SelectionLength).Insert(caret, trimmed);
+        var result = WithSelectionReplaced(tb, trimmed);
         if (!FitNumberPattern.IsMatch(result)) return;
         tb.Text = result;
         // The caret lands after the inserted text, as a normal paste would leave it.
         tb.CaretIndex = caret + trimmed.Length;
     }
+
+    /// <summary>The box's text once <paramref name="text"/> replaces its selection, as typing or pasting leaves it.</summary>
+    private static string WithSelectionReplaced(TextBox tb, string text)
+        => tb.Text.Remove(tb.SelectionStart, tb.SelectionLength).Insert(tb.SelectionStart, text);
 
     // pH 拟合卡:拖入模板文件,交由 VM 提取并应用。
     private void PhCalibCard_DragOver(object sender, DragEventArgs e)
