@@ -247,11 +247,11 @@ public partial class CalibrationView : UserControl
     // CDOM 文本框:CDOM 校准单 docx 走模板导入,其余走 HandleCdomDroppedFiles
     private void CdomBox_PreviewDrop(object sender, DragEventArgs e)
     {
-        if (e.Data.GetData(DataFormats.FileDrop) is string[] bp && bp.Length > 0
-            && Path.GetExtension(bp[0]).Equals(".docx", StringComparison.OrdinalIgnoreCase)
-            && CalibrationViewModel.IsCdomCalibrationDoc(bp[0])
-            && Vm is { } vp
-            && vp.TryApplyCdomFitTemplateFile(bp[0], false))
+        if (e.Data.GetData(DataFormats.FileDrop) is string[] files && files.Length > 0
+            && Path.GetExtension(files[0]).Equals(".docx", StringComparison.OrdinalIgnoreCase)
+            && CalibrationViewModel.IsCdomCalibrationDoc(files[0])
+            && Vm is { } v
+            && v.TryApplyCdomFitTemplateFile(files[0], false))
         {
             e.Handled = true;
             return;
@@ -301,8 +301,7 @@ public partial class CalibrationView : UserControl
     {
         if (Vm is null) return;
         if (files.Length == 0) return;
-        var display = FormatFileNames(files);
-        Vm.FileNamesDisplay = display;
+        Vm.FileNamesDisplay = FormatFileNames(files);
     }
 
     private void DisplayCdomDroppedFileInfo(string[] files)
