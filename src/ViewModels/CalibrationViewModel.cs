@@ -1981,8 +1981,8 @@ namespace TELROTIA.ViewModels
             // 标题区
             sb.Append(P(title, 36, "000000", bold: true, center: true, spacing: "<w:spacing w:before=\"240\" w:after=\"60\"/>"));
             sb.Append(P(brand, 18, "5B6B75", center: true, spacing: "<w:spacing w:after=\"200\"/>"));
-            var originManufacturer = isCn ? "自容式pH传感器" : isRu ? "Автономный pH-датчик" : "Self-contained pH Sensor";
-            var headerRows = new[] { (label: labels[0], value: deviceId ?? string.Empty), (label: labels[1], value: firmwareVersion ?? string.Empty), (label: labels[2], value: originManufacturer), (label: labels[3], value: today.ToString("yyyy-MM-dd")) };
+            var deviceName = isCn ? "自容式pH传感器" : isRu ? "Автономный pH-датчик" : "Self-contained pH Sensor";
+            var headerRows = new[] { (label: labels[0], value: deviceId ?? string.Empty), (label: labels[1], value: firmwareVersion ?? string.Empty), (label: labels[2], value: deviceName), (label: labels[3], value: today.ToString("yyyy-MM-dd")) };
             // Widths are in twentieths of a point. 9752 = 11906 page width − 2 × 1077 side
             // margins, so every table spans exactly the text width.
             sb.Append("<w:tbl><w:tblPr><w:tblW w:w=\"9752\" w:type=\"dxa\"/><w:jc w:val=\"center\"/>");
@@ -2160,8 +2160,8 @@ namespace TELROTIA.ViewModels
             static string Field(string instr, string placeholder) =>
                 $"<w:r><w:fldChar w:fldCharType=\"begin\"/></w:r><w:r><w:instrText xml:space=\"preserve\"> {instr} </w:instrText></w:r><w:r><w:fldChar w:fldCharType=\"separate\"/></w:r><w:r><w:t>{placeholder}</w:t></w:r><w:r><w:fldChar w:fldCharType=\"end\"/></w:r>";
 
-            static string CB() => "<w:tblBorders><w:top w:val=\"single\" w:sz=\"6\" w:space=\"0\" w:color=\"BFE6FA\"/><w:left w:val=\"single\" w:sz=\"6\" w:space=\"0\" w:color=\"BFE6FA\"/><w:bottom w:val=\"single\" w:sz=\"6\" w:space=\"0\" w:color=\"BFE6FA\"/><w:right w:val=\"single\" w:sz=\"6\" w:space=\"0\" w:color=\"BFE6FA\"/><w:insideH w:val=\"single\" w:sz=\"6\" w:space=\"0\" w:color=\"BFE6FA\"/><w:insideV w:val=\"single\" w:sz=\"6\" w:space=\"0\" w:color=\"BFE6FA\"/></w:tblBorders>";
-            static string CG(int lineTwips) => "<w:p><w:pPr><w:spacing w:before=\"0\" w:after=\"0\" w:line=\"" + lineTwips + "\" w:lineRule=\"exact\"/></w:pPr></w:p>";
+            static string TableBorders() => "<w:tblBorders><w:top w:val=\"single\" w:sz=\"6\" w:space=\"0\" w:color=\"BFE6FA\"/><w:left w:val=\"single\" w:sz=\"6\" w:space=\"0\" w:color=\"BFE6FA\"/><w:bottom w:val=\"single\" w:sz=\"6\" w:space=\"0\" w:color=\"BFE6FA\"/><w:right w:val=\"single\" w:sz=\"6\" w:space=\"0\" w:color=\"BFE6FA\"/><w:insideH w:val=\"single\" w:sz=\"6\" w:space=\"0\" w:color=\"BFE6FA\"/><w:insideV w:val=\"single\" w:sz=\"6\" w:space=\"0\" w:color=\"BFE6FA\"/></w:tblBorders>";
+            static string Gap(int lineTwips) => "<w:p><w:pPr><w:spacing w:before=\"0\" w:after=\"0\" w:line=\"" + lineTwips + "\" w:lineRule=\"exact\"/></w:pPr></w:p>";
 
             var cTitle = isCn ? "CDOM 标定记录表" : @"CDOM CALIBRATION RECORD";
             var cBrand = isCn ? "CDOM Calibration Record Sheet" : "Example Ocean Instruments Co., Ltd.";
@@ -2198,17 +2198,17 @@ namespace TELROTIA.ViewModels
             csb.Append(CP(cBrand, 18, "5B6B75", center: true, spacing: "<w:spacing w:after=\"200\"/>"));
             // The device type text is used only if it mentions CTD, and "CTD" is used otherwise.
             // "+CDOM" is then appended.
-            var cDevTypeManual = deviceType?.Contains("CTD", StringComparison.OrdinalIgnoreCase) == true ? deviceType : "CTD";
-            var cOriginManufacturer = cDevTypeManual + "+CDOM";
+            var cCtdType = deviceType?.Contains("CTD", StringComparison.OrdinalIgnoreCase) == true ? deviceType : "CTD";
+            var cDeviceType = cCtdType + "+CDOM";
             var cHeaderRows = new[]
             {
                 (label: cLabels[0], value: deviceId ?? string.Empty),
                 (label: cLabels[1], value: firmwareVersion ?? string.Empty),
-                (label: cLabels[2], value: cOriginManufacturer),
+                (label: cLabels[2], value: cDeviceType),
                 (label: cLabels[3], value: cToday.ToString("yyyy-MM-dd"))
             };
             csb.Append("<w:tbl><w:tblPr><w:tblW w:w=\"9752\" w:type=\"dxa\"/><w:jc w:val=\"center\"/>");
-            csb.Append(CB()).Append("<w:tblLayout w:type=\"fixed\"/></w:tblPr>");
+            csb.Append(TableBorders()).Append("<w:tblLayout w:type=\"fixed\"/></w:tblPr>");
             csb.Append("<w:tblGrid><w:gridCol w:w=\"2438\"/><w:gridCol w:w=\"2438\"/>");
             csb.Append("<w:gridCol w:w=\"2438\"/><w:gridCol w:w=\"2438\"/></w:tblGrid><w:tr>");
             foreach (var (label, value) in cHeaderRows)
@@ -2216,7 +2216,7 @@ namespace TELROTIA.ViewModels
                 csb.Append(Cell(new[] { (label, 17, "5B6B75", false), (EscapeXml(value), 21, "000000", true) }, 2438, fill: "F4FBFF"));
             }
             csb.Append("</w:tr></w:tbl>");
-            csb.Append(CG(200));
+            csb.Append(Gap(200));
             // 数据区：标题栏 + 计算公式单元格
             csb.Append("<w:tbl><w:tblPr><w:tblW w:w=\"9752\" w:type=\"dxa\"/><w:jc w:val=\"center\"/><w:tblBorders><w:top w:val=\"none\"/><w:left w:val=\"none\"/><w:bottom w:val=\"none\"/><w:right w:val=\"none\"/><w:insideH w:val=\"none\"/><w:insideV w:val=\"none\"/></w:tblBorders><w:tblLayout w:type=\"fixed\"/></w:tblPr>");
             csb.Append($"<w:tblGrid><w:gridCol w:w=\"9752\"/></w:tblGrid>");
@@ -2231,11 +2231,11 @@ namespace TELROTIA.ViewModels
             csb.Append(Item(true, "Y = A + B × N", 60));
             csb.Append(Item(false, cFormula2, 0));
             csb.Append("</w:tc></w:tr></w:tbl>");
-            csb.Append(CG(140));
+            csb.Append(Gap(140));
             // 5 点表：N/Y
             var cFitW = new[] { 1200, 4276, 4276 };
             csb.Append("<w:tbl><w:tblPr><w:tblW w:w=\"9752\" w:type=\"dxa\"/><w:jc w:val=\"center\"/>");
-            csb.Append(CB()).Append("<w:tblLayout w:type=\"fixed\"/></w:tblPr>");
+            csb.Append(TableBorders()).Append("<w:tblLayout w:type=\"fixed\"/></w:tblPr>");
             csb.Append("<w:tblGrid><w:gridCol w:w=\"1200\"/><w:gridCol w:w=\"4276\"/>");
             csb.Append("<w:gridCol w:w=\"4276\"/></w:tblGrid>");
             csb.Append("<w:tr>");
@@ -2257,10 +2257,10 @@ namespace TELROTIA.ViewModels
                 csb.Append("</w:tr>");
             }
             csb.Append("</w:tbl>");
-            csb.Append(CG(140));
+            csb.Append(Gap(140));
             // 结果表：A / B
             csb.Append("<w:tbl><w:tblPr><w:tblW w:w=\"9752\" w:type=\"dxa\"/><w:jc w:val=\"center\"/>");
-            csb.Append(CB()).Append("<w:tblLayout w:type=\"fixed\"/></w:tblPr>");
+            csb.Append(TableBorders()).Append("<w:tblLayout w:type=\"fixed\"/></w:tblPr>");
             csb.Append("<w:tblGrid><w:gridCol w:w=\"2438\"/><w:gridCol w:w=\"7314\"/></w:tblGrid>");
             csb.Append("<w:tr>");
             csb.Append(Cell(new[] { (cResHead[0], 17, "5B6B75", true) }, 2438, fill: "F4FBFF"));
