@@ -114,11 +114,12 @@ namespace TELROTIA.ViewModels
         private bool _isTsTabVisible = true;
         private string _highlightedChannelId;
         private bool _isPlotFullscreen;
+        private PlotDisplayView _currentDisplayView = PlotDisplayView.ProfileChart;
         /// <summary>
         /// Tick count in milliseconds from the last time a new highlight was set; it bounds the 300
         /// ms repeat window.
         /// </summary>
-        private PlotDisplayView _currentDisplayView = PlotDisplayView.ProfileChart;    private long _lastHighlightSetTicks;
+        private long _lastHighlightSetTicks;
         #region 缩放联动（折线表格）
 
         /// <summary>是否已排队一次依赖轴联动</summary>
@@ -796,7 +797,7 @@ namespace TELROTIA.ViewModels
         /// 避免轴范围只按控制点计算时曲线的极值被裁掉。
         /// </summary>
         private static void ExtendRangeBySpline(
-            System.Collections.Generic.IList<DataPoint> points, bool useY,
+            IList<DataPoint> points, bool useY,
             ref double min, ref double max)
         {
             int n = points.Count;
@@ -912,7 +913,7 @@ namespace TELROTIA.ViewModels
             foreach (var key in data.ExtraSensors.Keys)
             {
                 // 未知参数曲线(_extraSensors)按名字去重：同名参数只登记一条曲线
-                if (_extraSensors.Any(x => x.Item1 == key)) continue;
+                if (_extraSensors.Any(x => x.Name == key)) continue;
 
                 // Colours cycle through the six palette entries, so the seventh name reuses the
                 // first colour. Order is 101 for the first name, 102 for the second, and so on.
@@ -955,7 +956,7 @@ namespace TELROTIA.ViewModels
         {
             // When nothing is registered, the method returns without a rebuild.
             if (_extraSensors.Count == 0 && ExtraChannels.Count == 0) return;
-            foreach (var key in _extraSensors.Select(x => x.Item1))
+            foreach (var key in _extraSensors.Select(x => x.Name))
                 _channelSettings.RemoveDynamicChannel("extra:" + key);
             _extraSensors.Clear();
             ExtraChannels.Clear();
@@ -1063,7 +1064,7 @@ namespace TELROTIA.ViewModels
             PlotCleared?.Invoke();
         }
 
-        public System.Collections.Generic.List<CTDDataPoint> GetAllDataPoints()
+        public List<CTDDataPoint> GetAllDataPoints()
         {
             // Returns a new list, so callers cannot change the stored frames.
             return _allDataPoints.ToList();
@@ -1221,7 +1222,7 @@ namespace TELROTIA.ViewModels
             if (parameter is string channelId)
             {
                 // 未知参数名映射为 "extra:" 前缀的通道 ID
-                if (_extraSensors.Any(x => x.Item1 == channelId)) channelId = "extra:" + channelId;
+                if (_extraSensors.Any(x => x.Name == channelId)) channelId = "extra:" + channelId;
                 SetHighlightedChannel(channelId);
             }
         }
@@ -1354,9 +1355,9 @@ namespace TELROTIA.ViewModels
         /// <summary>
         /// 返回各参数的 (系列, 坐标轴) 对，供依赖轴联动使用。
         /// </summary>
-        private System.ValueTuple<LineSeries, OxyPlot.Axes.Axis>[] DependentAxisPairs()
+        private (LineSeries, OxyPlot.Axes.Axis)[] DependentAxisPairs()
         {
-            var pairs = new List<System.ValueTuple<LineSeries, OxyPlot.Axes.Axis>>
+            var pairs = new List<(LineSeries, OxyPlot.Axes.Axis)>
             {
                 (_conductivitySeries, _condAxis),
                 (_temperatureSeries, _tempAxis),
