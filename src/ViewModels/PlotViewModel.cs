@@ -1426,16 +1426,16 @@ namespace TELROTIA.ViewModels
                 {
                     // Profile mode plots the parameter on X and depth on Y; time series is the
                     // reverse, so the two roles swap here.
-                    double val = isProfile ? dp.Y : dp.X; // 主控轴方向的坐标
-                    double key = isProfile ? dp.X : dp.Y; // 参数轴方向的坐标
+                    double masterCoord = isProfile ? dp.Y : dp.X; // 主控轴方向的坐标
+                    double paramValue = isProfile ? dp.X : dp.Y; // 参数轴方向的坐标
                     if (masterZoomed)
                     {
                         // 只保留主控轴可视范围内的点
-                        if (!double.IsNaN(xmin) && val < xmin) continue;
-                        if (!double.IsNaN(xmax) && val > xmax) continue;
+                        if (!double.IsNaN(xmin) && masterCoord < xmin) continue;
+                        if (!double.IsNaN(xmax) && masterCoord > xmax) continue;
                     }
-                    if (key < minv) minv = key;
-                    if (key > maxv) maxv = key;
+                    if (paramValue < minv) minv = paramValue;
+                    if (paramValue > maxv) maxv = paramValue;
                     visiblePts.Add(dp);
                     any = true;
                 }
