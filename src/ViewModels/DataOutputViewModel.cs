@@ -30,7 +30,7 @@ public class DataOutputRecord
 public class DataOutputViewModel : ObservableObject
 {
     private int _recordCounter;
-    private int _maxRecords = 500;
+    private int _maxRecords = DefaultMaxRecords;
     private const int DefaultMaxRecords = 500;
     private bool _autoScroll = true;
     private bool _isLiveMode = true;
