@@ -157,13 +157,13 @@ namespace TELROTIA.ViewModels
             _selectedModeIndex = 0;
             _selectedRegionIndex = 0;
 
-            StartCommand = new TELROTIA.Helpers.RelayCommand(ExecuteStart, CanExecuteStart);
-            StopCommand = new TELROTIA.Helpers.RelayCommand(ExecuteStop, CanExecuteStop);
+            StartCommand = new RelayCommand(ExecuteStart, CanExecuteStart);
+            StopCommand = new RelayCommand(ExecuteStop, CanExecuteStop);
 
             _simService.DataGenerated += OnDataGenerated;
 
             ReloadDescriptions();
-            TELROTIA.Helpers.Loc.LanguageChanged += OnLanguageChanged;
+            Loc.LanguageChanged += OnLanguageChanged;
         }
 
         /// <summary>
@@ -172,21 +172,21 @@ namespace TELROTIA.ViewModels
         private void ReloadDescriptions()
         {
             ModeDescriptions.Clear();
-            ModeDescriptions.Add(TELROTIA.Helpers.Loc.T("Nav_SimModeProfileDesc"));
-            ModeDescriptions.Add(TELROTIA.Helpers.Loc.T("Nav_SimModeMooringDesc"));
-            ModeDescriptions.Add(TELROTIA.Helpers.Loc.T("Nav_SimModeSurfaceDesc"));
+            ModeDescriptions.Add(Loc.T("Nav_SimModeProfileDesc"));
+            ModeDescriptions.Add(Loc.T("Nav_SimModeMooringDesc"));
+            ModeDescriptions.Add(Loc.T("Nav_SimModeSurfaceDesc"));
 
             RegionDescriptions.Clear();
-            RegionDescriptions.Add(TELROTIA.Helpers.Loc.T("Nav_SimRegionSouthChinaSeaDesc"));
-            RegionDescriptions.Add(TELROTIA.Helpers.Loc.T("Nav_SimRegionEastChinaSeaDesc"));
-            RegionDescriptions.Add(TELROTIA.Helpers.Loc.T("Nav_SimRegionPacificDesc"));
-            RegionDescriptions.Add(TELROTIA.Helpers.Loc.T("Nav_SimRegionArcticDesc"));
-            RegionDescriptions.Add(TELROTIA.Helpers.Loc.T("Nav_SimRegionCustomDesc"));
+            RegionDescriptions.Add(Loc.T("Nav_SimRegionSouthChinaSeaDesc"));
+            RegionDescriptions.Add(Loc.T("Nav_SimRegionEastChinaSeaDesc"));
+            RegionDescriptions.Add(Loc.T("Nav_SimRegionPacificDesc"));
+            RegionDescriptions.Add(Loc.T("Nav_SimRegionArcticDesc"));
+            RegionDescriptions.Add(Loc.T("Nav_SimRegionCustomDesc"));
         }
 
         private void OnLanguageChanged()
         {
-            string newReady = TELROTIA.Helpers.Loc.T("StatusReady");
+            string newReady = Loc.T("StatusReady");
             // Compared against the old text before _readyText is replaced. Swapping the order
             // would make the match always fail.
             if (_statusMessage == _readyText)
