@@ -12,7 +12,7 @@ namespace TELROTIA.Services
         private DateTime _simStartTime;
         private double _simDepth, _simPressure;
         private bool _isRunning;
-        private readonly System.Random _rng = new();
+        private readonly Random _rng = new();
         /// <summary>Timer callbacks overlap while a subscriber is slow; ticks take this lock so they run one at a time.</summary>
         private readonly object _tickLock = new();
 
@@ -343,15 +343,15 @@ namespace TELROTIA.Services
             // Inverse UNESCO: estimate conductivity from salinity
             // Using approximate inverse: C ≈ S/35 * C_sw(15°C, 0dbar) * (corrections)
             // Simplified iterative approach
-            double adEstimate = salinity * 1.226 + 1.9; // initial guess S/35*42.9
+            double condEstimate = salinity * 1.226 + 1.9; // initial guess S/35*42.9
             for (int i = 0; i < 5; i++)
             {
-                double calcSal = OceanographicCalculator.ConductivityToSalinity(adEstimate, temperature, pressure);
+                double calcSal = OceanographicCalculator.ConductivityToSalinity(condEstimate, temperature, pressure);
                 if (Math.Abs(calcSal - salinity) < 0.001) break;
                 double ratio = salinity / Math.Max(calcSal, 0.1);
-                adEstimate *= ratio;
+                condEstimate *= ratio;
             }
-            return adEstimate;
+            return condEstimate;
         }
 
         /// <summary>
