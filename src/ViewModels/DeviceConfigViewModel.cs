@@ -1403,12 +1403,12 @@ namespace TELROTIA.ViewModels
             // The new collection is published before the index is set, so the ComboBox already has
             // the items the index refers to.
             SurpriseDWChannels = names;
-            var i2 = channels.IndexOf(prevChannel);
+            var index = channels.IndexOf(prevChannel);
             // If the previous channel is gone on the new model, pressure is preferred, then the
             // last channel. For example, going from {1,2,3} on channel 1 to {2,3} gives index 1
             // (pressure).
-            if (i2 < 0) i2 = channels.Contains(3) ? channels.IndexOf(3) : channels.Count - 1;
-            SurpriseDWChannelIndex = Math.Clamp(i2, 0, channels.Count - 1);
+            if (index < 0) index = channels.Contains(3) ? channels.IndexOf(3) : channels.Count - 1;
+            SurpriseDWChannelIndex = Math.Clamp(index, 0, channels.Count - 1);
             OnPropertyChanged(nameof(SurpriseDWSpeedUnit));
         }
 
@@ -1562,7 +1562,7 @@ namespace TELROTIA.ViewModels
         }
 
         /// <summary>读取设备当前 DW 配置，若已启用则下发停用</summary>
-        private async System.Threading.Tasks.Task DisableSurpriseAfterModeSetAsync()
+        private async Task DisableSurpriseAfterModeSetAsync()
         {
             // With no connection, only the UI flag is cleared and nothing is sent.
             if (!_serialService.IsConnected)
@@ -1581,10 +1581,10 @@ namespace TELROTIA.ViewModels
                 {
                     // Parse results are ignored, so invalid text is sent as 0. Only the enable
                     // value of 0 matters here.
-                    TryParseSurpriseDWSpeed(SurpriseDWSpeedText, out var delta);
+                    TryParseSurpriseDWSpeed(SurpriseDWSpeedText, out var speed);
                     TryParseSurpriseDWHz(SurpriseDWHzText, out var hz);
                     var channel = CurrentSurpriseDWChannel;
-                    await _serialService.SetSurpriseSampleDWAsync(0, channel, delta, hz);
+                    await _serialService.SetSurpriseSampleDWAsync(0, channel, speed, hz);
                 }
             }
             catch
