@@ -141,8 +141,8 @@ namespace TELROTIA.ViewModels
                 int kind = _currentDevice.DeviceTypeCode;
 
                 // 多参数型（171 / 172）直接取标准名称
-                if ((kind == 171 || kind == 172) && _deviceTypeNameKeys.TryGetValue(kind, out var mse))
-                    return Loc.T(mse);
+                if ((kind == 171 || kind == 172) && _deviceTypeNameKeys.TryGetValue(kind, out var multiParamKey))
+                    return Loc.T(multiParamKey);
 
                 // 运行中观测到扩展传感器（CDOM / pH）时显示对应机型名称
                 if (_hasCdom && DeviceTypeCapabilities.SupportsExtraSensors(kind))
@@ -172,8 +172,8 @@ namespace TELROTIA.ViewModels
         public bool IsDirectRead => IsDirectReadCode(_currentDevice.DeviceTypeCode);
 
         // 「自容模块」组：仅对非直传型（自容型）显示
-        public System.Windows.Visibility SelfContainedModuleVisibility =>
-            IsDirectRead ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;
+        public Visibility SelfContainedModuleVisibility =>
+            IsDirectRead ? Visibility.Collapsed : Visibility.Visible;
 
         // 直传型判定谓词（静态）
         static bool IsDirectReadCode(int code) => code switch
