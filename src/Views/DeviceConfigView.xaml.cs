@@ -120,7 +120,7 @@ namespace TELROTIA.Views
             var btnPanel = new StackPanel
             {
                 Orientation = Orientation.Horizontal,
-                HorizontalAlignment = System.Windows.HorizontalAlignment.Right,
+                HorizontalAlignment = HorizontalAlignment.Right,
                 Margin = new Thickness(0, 12, 0, 0)
             };
             var okBtn = new Button { Content = Loc.T("Ok"), Width = 72, Margin = new Thickness(0, 0, 8, 0), IsDefault = true };
