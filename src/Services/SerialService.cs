@@ -1286,7 +1286,6 @@ namespace TELROTIA.Services
                         return false;
 
                     // 保存原始波特率（升级结束后恢复）
-                    byte[]? notifyFrame;
                     lock (_lock)
                     {
                         if (_serialPort == null || !_serialPort.IsOpen)
@@ -1315,12 +1314,12 @@ namespace TELROTIA.Services
                     StopPolling();
 
                     // 在当前波特率下先发送 05 03 复位命令
-                    notifyFrame = _binaryParser.BuildFrame(
+                    byte[] resetFrame = _binaryParser.BuildFrame(
                         0x05,
                         0x03,
                         new byte[] { 0x11, 0x22, 0x33 });
 
-                    bool resetSent = SendBytes(notifyFrame, logFrame: true);
+                    bool resetSent = SendBytes(resetFrame, logFrame: true);
                     FwLog("TX 05 03 11 22 33 请求复位 → " + (resetSent ? "ok" : "失败"));
                     if (!resetSent)
                     {
