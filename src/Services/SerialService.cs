@@ -966,8 +966,7 @@ namespace TELROTIA.Services
         {
             if (logFrame)
             {
-                string noted = Encoding.UTF8.GetString(data);
-                LogMessage?.Invoke(this, LogMessageEventArgs.Plain("TX: " + noted));
+                LogMessage?.Invoke(this, LogMessageEventArgs.Plain("TX: " + Encoding.UTF8.GetString(data)));
             }
 
             SerialPort? port;
