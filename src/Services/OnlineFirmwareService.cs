@@ -251,8 +251,8 @@ namespace TELROTIA.Services
                 e.ReleaseDate = rd.GetString();
 
             // Fallback: camelCase
-            if (el.TryGetProperty("releaseDate", out var rd2) && rd2.ValueKind == JsonValueKind.String)
-                e.ReleaseDate = rd2.GetString();
+            if (el.TryGetProperty("releaseDate", out var releaseDateCamel) && releaseDateCamel.ValueKind == JsonValueKind.String)
+                e.ReleaseDate = releaseDateCamel.GetString();
 
             if (el.TryGetProperty("notes", out var n) && n.ValueKind == JsonValueKind.String)
                 e.Notes = n.GetString();
@@ -261,14 +261,14 @@ namespace TELROTIA.Services
             if (el.TryGetProperty("release_notes", out var rn) && rn.ValueKind == JsonValueKind.String)
                 e.ReleaseNotes = rn.GetString();
 
-            if (el.TryGetProperty("releaseNotes", out var rn2) && rn2.ValueKind == JsonValueKind.String)
-                e.ReleaseNotes = rn2.GetString();
+            if (el.TryGetProperty("releaseNotes", out var releaseNotesCamel) && releaseNotesCamel.ValueKind == JsonValueKind.String)
+                e.ReleaseNotes = releaseNotesCamel.GetString();
 
             if (el.TryGetProperty("release_notes_en", out var rne) && rne.ValueKind == JsonValueKind.String)
                 e.ReleaseNotesEn = rne.GetString();
 
-            if (el.TryGetProperty("releaseNotesEn", out var rne2) && rne2.ValueKind == JsonValueKind.String)
-                e.ReleaseNotesEn = rne2.GetString();
+            if (el.TryGetProperty("releaseNotesEn", out var releaseNotesEnCamel) && releaseNotesEnCamel.ValueKind == JsonValueKind.String)
+                e.ReleaseNotesEn = releaseNotesEnCamel.GetString();
 
             if (el.TryGetProperty("notes_en", out var notesEn) && notesEn.ValueKind == JsonValueKind.String)
                 e.ReleaseNotesEn = notesEn.GetString();
@@ -364,11 +364,11 @@ namespace TELROTIA.Services
                 return absFile.ToString();
 
             // Relative path (the url with its folders, else the file name) — resolve against manifest URL
-            string localPath = entry.EffectiveUrl;
-            if (string.IsNullOrEmpty(localPath))
+            string relativeUrl = entry.EffectiveUrl;
+            if (string.IsNullOrEmpty(relativeUrl))
                 throw new InvalidOperationException("Firmware entry has no download URL");
 
-            return new Uri(new Uri(baseManifestUrl ?? ManifestEndpoints[0]), localPath).ToString();
+            return new Uri(new Uri(baseManifestUrl ?? ManifestEndpoints[0]), relativeUrl).ToString();
         }
         public static async System.Threading.Tasks.Task<bool> VerifyFileAsync(
             string path, FirmwareManifestEntry entry, System.Threading.CancellationToken ct = default)
