@@ -597,7 +597,7 @@ namespace TELROTIA.ViewModels
                         DeviceFiles.Add(_currentFileEntry);
                     }
                     // The entry is zeroed so its size and block count reflect only this transfer.
-                    _currentFileEntry!.SizeBytes = 0;
+                    _currentFileEntry.SizeBytes = 0;
                     _currentFileEntry.BlockCount = 0;
                     _currentFileEntry.SavedPath = string.Empty;
 
@@ -689,7 +689,7 @@ namespace TELROTIA.ViewModels
             }
             catch (Exception ex)
             {
-                LocalizedMessageBox.Show(Loc.T("Nav_SaveFileError", new object[] { fileName, ex.Message }), Loc.T("Nav_SaveError"), MessageBoxButton.OK, MessageBoxImage.Error);
+                LocalizedMessageBox.Show(Loc.T("Nav_SaveFileError", fileName, ex.Message), Loc.T("Nav_SaveError"), MessageBoxButton.OK, MessageBoxImage.Error);
             }
             finally
             {
