@@ -42,20 +42,20 @@ public partial class FirmwareView : UserControl
     /// Preview handlers are needed because a TextBox handles drag events itself and would otherwise
     /// reject file drops.
     /// </summary>
-    private void ManualTextBox_PreviewDragOver(object sender, System.Windows.DragEventArgs e)
+    private void ManualTextBox_PreviewDragOver(object sender, DragEventArgs e)
     {
-        if (e.Data.GetDataPresent(System.Windows.DataFormats.FileDrop))
+        if (e.Data.GetDataPresent(DataFormats.FileDrop))
         {
-            e.Effects = System.Windows.DragDropEffects.Copy;
+            e.Effects = DragDropEffects.Copy;
             e.Handled = true;
         }
         else
         {
-            e.Effects = System.Windows.DragDropEffects.None;
+            e.Effects = DragDropEffects.None;
         }
     }
 
-    private void ManualTextBox_PreviewDrop(object sender, System.Windows.DragEventArgs e)
+    private void ManualTextBox_PreviewDrop(object sender, DragEventArgs e)
     {
         ApplyDroppedFile(e);
     }
