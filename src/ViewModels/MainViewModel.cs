@@ -936,7 +936,7 @@ public class MainViewModel : ObservableObject
         // A row whose point lacks an extra sensor gets an empty cell in that column.
         foreach (var name in DataOutputVM.ExtraColumns)
             cols.Add((ExtraSensorUnits.DisplayName(name),
-                (Func<CTDDataPoint, string>)(d => d.ExtraSensors.TryGetValue(name, out var v) ? ExtraSensorUnits.FormatValue(name, v) : string.Empty),
+                d => d.ExtraSensors.TryGetValue(name, out var v) ? ExtraSensorUnits.FormatValue(name, v) : string.Empty,
                 ExtraSensorUnits.Decimals(name)));
         return cols;
     }
