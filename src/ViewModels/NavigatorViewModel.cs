@@ -875,9 +875,9 @@ namespace TELROTIA.ViewModels
             // "Timestamp,". "Timestamp," does not match "Time," because the fifth character
             // differs.
             bool isTemplate = headerLine.StartsWith("Index,", StringComparison.OrdinalIgnoreCase);
-            bool isSno = headerLine.StartsWith("Time,", StringComparison.OrdinalIgnoreCase);
+            bool isTimeFile = headerLine.StartsWith("Time,", StringComparison.OrdinalIgnoreCase);
             bool isTimestampFile = headerLine.StartsWith("Timestamp,", StringComparison.OrdinalIgnoreCase);
-            if (!isTemplate && !isSno && !isTimestampFile)
+            if (!isTemplate && !isTimeFile && !isTimestampFile)
             {
                 error = Loc.T("Nav_ErrUnknownHeader");
                 return null;
