@@ -199,8 +199,8 @@ public partial class MainWindow : Window
         // 切换到「数据备份」Tab 时通知该页面已激活
         if (MainTabControl.SelectedItem is TabItem selected && selected.Tag as string == "backup")
         {
-            if (DataContext is MainViewModel rvm)
-                rvm.BackupVM.OnPageActivated();
+            if (DataContext is MainViewModel vm)
+                vm.BackupVM.OnPageActivated();
         }
     }
 
