@@ -95,9 +95,9 @@ namespace TELROTIA.Services
             double rt = c0 + c1 * T + c2 * T * T + c3 * T * T * T + c4 * T * T * T * T;
             double Rp = 1 + (P * (e1 + e2 * P + e3 * P * P)) / (1 + d1 * T + d2 * T * T + (d3 + d4 * T) * R);
             double Rt = R / (Rp * rt);
-            double DếltaS = ((T - 15) / (1 + k * (T - 15))) * (b0 + b1 * Math.Sqrt(Rt) + b2 * Rt + b3 * Rt * Math.Sqrt(Rt) + b4 * Rt * Rt + b5 * Rt * Rt * Math.Sqrt(Rt));
+            double DeltaS = ((T - 15) / (1 + k * (T - 15))) * (b0 + b1 * Math.Sqrt(Rt) + b2 * Rt + b3 * Rt * Math.Sqrt(Rt) + b4 * Rt * Rt + b5 * Rt * Rt * Math.Sqrt(Rt));
 
-            return a0 + a1 * Math.Sqrt(Rt) + a2 * Rt + a3 * Rt * Math.Sqrt(Rt) + a4 * Rt * Rt + a5 * Rt * Rt * Math.Sqrt(Rt) + DếltaS;
+            return a0 + a1 * Math.Sqrt(Rt) + a2 * Rt + a3 * Rt * Math.Sqrt(Rt) + a4 * Rt * Rt + a5 * Rt * Rt * Math.Sqrt(Rt) + DeltaS;
         }
 
         // 计算海水密度（P=0）C:
