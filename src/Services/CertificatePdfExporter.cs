@@ -320,20 +320,19 @@ public static class CertificatePdfExporter
                         // constant. values needs at least four elements, or the indexing throws.
                         for (int i = 0; i < 4; i++)
                         {
-                            int rowIndex = i;
                             IContainer cell = grid.Cell();
                             // The bottom borders of the top row and the right borders of the left
                             // column draw only the inner cross. The outer edge comes from the
                             // block's own border.
-                            if (rowIndex < 2)
+                            if (i < 2)
                                 cell = cell.BorderBottom(0.5f).BorderColor(BorderBlue);
-                            if (rowIndex % 2 == 0)
+                            if (i % 2 == 0)
                                 cell = cell.BorderRight(0.5f).BorderColor(BorderBlue);
                             cell
                                 .Background(LighterBlue)
                                 .PaddingVertical(3)
                                 .PaddingHorizontal(8)
-                                .Text($"{prefix}{3 - rowIndex}= {FormatCoefficient(values[rowIndex])}")
+                                .Text($"{prefix}{3 - i}= {FormatCoefficient(values[i])}")
                                 .FontFamily(t.FontFamilies)
                                 .FontSize(t.BodySize).Bold().FontColor(PrimaryBlue);
                         }
@@ -605,6 +604,6 @@ public static class CertificatePdfExporter
         /// </summary>
         public string PagePrefix => En ? "Page" : Ru ? "Стр." : "第";
         public string PageMiddle => En ? "of" : Ru ? "из" : "页 共";
-        public string PageSuffix => !En && !Ru ? "页" : "";
+        public string PageSuffix => Zh ? "页" : "";
     }
 }
