@@ -196,11 +196,11 @@ namespace TELROTIA.ViewModels
             _readyText = newReady;
             ReloadDescriptions();
         }
-/// <summary>
-/// Both predicates read IsSimulating, so every change to it is followed by
-/// InvalidateRequerySuggested so the buttons re-evaluate.
-/// </summary>
-private bool CanExecuteStart(object? parameter) => !IsSimulating;
+        /// <summary>
+        /// Both predicates read IsSimulating, so every change to it is followed by
+        /// InvalidateRequerySuggested so the buttons re-evaluate.
+        /// </summary>
+        private bool CanExecuteStart(object? parameter) => !IsSimulating;
         private bool CanExecuteStop(object? parameter) => IsSimulating;
         private void ExecuteStart(object? parameter)
         {
