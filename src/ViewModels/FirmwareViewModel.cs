@@ -43,7 +43,7 @@ namespace TELROTIA.ViewModels
         /// </summary>
         private const bool OnlineUpgradeFeatureEnabled = true;
 
-        // ---- Online online-upgrade state ----
+        // ---- Online upgrade state ----
         private string _onlineLatestVersion = Loc.T("Fw_OnlineNone");
         private string _onlineLatestDate = string.Empty;
         private string _onlineNotes = string.Empty;
@@ -239,7 +239,7 @@ namespace TELROTIA.ViewModels
         /// </summary>
         public bool IsConnected => _serialService.IsConnected;
 
-        // ---- Online online-upgrade properties ----
+        // ---- Online upgrade properties ----
 
         /// <summary>Version string of the latest version (e.g. "V1.0.0"); None when unavailable.</summary>
         public string OnlineLatestVersion
@@ -262,7 +262,7 @@ namespace TELROTIA.ViewModels
             set => SetProperty(ref _onlineNotes, value);
         }
 
-        /// <summary>Online online-upgrade status text.</summary>
+        /// <summary>Online upgrade status text.</summary>
         public string OnlineStatusText
         {
             get => _onlineStatusText;
@@ -351,12 +351,12 @@ namespace TELROTIA.ViewModels
         public ICommand ReadCurrentVersionCommand { get; }
 
         /// <summary>
-        /// Check for the latest online version (Online online upgrade).
+        /// Check for the latest online version (online upgrade).
         /// </summary>
         public ICommand CheckOnlineUpdateCommand { get; }
 
         /// <summary>
-        /// Online online upgrade: download latest firmware + feed it into the existing upgrade flow.
+        /// Online upgrade: download latest firmware + feed it into the existing upgrade flow.
         /// </summary>
         public ICommand OnlineUpgradeCommand { get; }
 
@@ -460,7 +460,7 @@ namespace TELROTIA.ViewModels
             OnlineStatusText = args.Length > 0 ? Loc.T(key, args) : Loc.T(key);
         }
 
-        #region Online online upgrade
+        #region Online upgrade
 
         private bool CanExecuteCheckOnlineUpdate(object parameter) =>
             !IsCustomDevice && !_isCheckingOnline && !_isDownloadingOnline && !_isUpgradeInProgress;
