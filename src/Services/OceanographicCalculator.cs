@@ -101,7 +101,7 @@ namespace TELROTIA.Services
         }
 
         // 计算海水密度（P=0）C:
-        public static double ConductivityToDensity(double temperature, double salinity)
+        public static double Density(double temperature, double salinity)
         {
             double t1 = temperature * 1.00024;//计算给出的是实用温度，需要转为热力学温度
             double s1 = salinity;
@@ -116,7 +116,7 @@ namespace TELROTIA.Services
             return a + b + c + d;
         }
 
-        public static double ConductivityToSoundVelocity(double temperature, double pressure, double salinity)
+        public static double SoundVelocity(double temperature, double pressure, double salinity)
         {
             double p = pressure * 0.1;
             double t = temperature * 1.00024;

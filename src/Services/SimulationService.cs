@@ -168,8 +168,8 @@ namespace TELROTIA.Services
             double temp = GetProfileTemperature(depth);
             double conductivity = GetProfileConductivity(temp, depth);
             double salinity = GetProfileSalinity(depth);
-            double soundVel = OceanographicCalculator.ConductivityToSoundVelocity(temp, pressure, salinity);
-            double density = OceanographicCalculator.ConductivityToDensity(temp, salinity);
+            double soundVel = OceanographicCalculator.SoundVelocity(temp, pressure, salinity);
+            double density = OceanographicCalculator.Density(temp, salinity);
 
             // Add noise
             double noise = (_rng.NextDouble() - 0.5) * 0.01;
@@ -224,8 +224,8 @@ namespace TELROTIA.Services
             // three values stay consistent.
             double condTidal = EstimateConductivityFromSalinity(salTidal, tempTidal, pressure);
 
-            double soundVel = OceanographicCalculator.ConductivityToSoundVelocity(tempTidal, pressure, salTidal);
-            double density = OceanographicCalculator.ConductivityToDensity(tempTidal, salTidal);
+            double soundVel = OceanographicCalculator.SoundVelocity(tempTidal, pressure, salTidal);
+            double density = OceanographicCalculator.Density(tempTidal, salTidal);
 
             return new CTDDataPoint
             {
@@ -255,8 +255,8 @@ namespace TELROTIA.Services
             double temp = _profile.SurfaceTemp + 1.5 * diurnal + (_rng.NextDouble() - 0.5) * 0.05;
             double sal = _profile.SurfaceSalinity + 0.2 * diurnal + (_rng.NextDouble() - 0.5) * 0.01;
             double cond = EstimateConductivityFromSalinity(sal, temp, pressure);
-            double soundVel = OceanographicCalculator.ConductivityToSoundVelocity(temp, pressure, sal);
-            double density = OceanographicCalculator.ConductivityToDensity(temp, sal);
+            double soundVel = OceanographicCalculator.SoundVelocity(temp, pressure, sal);
+            double density = OceanographicCalculator.Density(temp, sal);
 
             return new CTDDataPoint
             {

@@ -25,13 +25,13 @@ namespace TELROTIA.Tests
         [InlineData(25.0, 35.0, 1023.34306)]
         public void DensityAtSurfaceMatchesEos80CheckValues(double t68, double salinity, double density)
         {
-            Assert.Equal(density, OceanographicCalculator.ConductivityToDensity(T90(t68), salinity), 3);
+            Assert.Equal(density, OceanographicCalculator.Density(T90(t68), salinity), 3);
         }
 
         [Fact]
         public void SoundVelocityMatchesChenMilleroCheckValue()
         {
-            Assert.Equal(1731.995, OceanographicCalculator.ConductivityToSoundVelocity(T90(40), 10000, 40), 2);
+            Assert.Equal(1731.995, OceanographicCalculator.SoundVelocity(T90(40), 10000, 40), 2);
         }
     }
 }
